@@ -1,4 +1,3 @@
-using SYNEMEX.Database.DAO.Components.EmailGeneration.Models;
 using SYNEMEX.Library.Domain;
 using SYNEMEX.PDL.EmailGeneration.Domain.ProviderContracts;
 using SYNEMEX.PDL.Emails.Domain;

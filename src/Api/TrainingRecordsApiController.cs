@@ -6,6 +6,7 @@ using System.Management.Instrumentation;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
+using System.Web.Security;
 using SYNEMEX.Courses.Domain;
 using SYNEMEX.Database.DAO;
 using SYNEMEX.Evidence.Domain;

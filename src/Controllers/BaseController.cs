@@ -14,7 +14,6 @@ using SYNEMEX.Courses.Domain;
 using SYNEMEX.Database.DAO;
 using SYNEMEX.Database.DAO.Components.ObjectMetaData.Models;
 using SYNEMEX.Evidence.Domain;
-using SYNEMEX.Library.DAO.DataContracts;
 using SYNEMEX.Library.Domain;
 using SYNEMEX.PDL.Alerts.Dao;
 using SYNEMEX.PDL.Alerts.Domain;
@@ -361,7 +360,7 @@ namespace TrainingManager.Controllers
             }
         }
 
-        public Course SaveTrainingCourse(TrainingCourseViewModel viewModel, Course course) {
+        public Course SaveTrainingCourse(TrainingCourseViewModel viewModel, Course course = null) {
             if (course == null) {
                 course = new Course();
             }
@@ -479,7 +478,7 @@ namespace TrainingManager.Controllers
         protected void SetOrganisation(Course course, Guid organisationId) {
             var organisation = Organisation.GetById(organisationId);
             if (organisation != null) {
-                RelationshipLink.DeleteByTargetObjectAndLinkName(course,
+                RelationshipLink.DeleteBySourceObjectAndLinkName(course,
                                                                  TrainingManagerEnums.RelationshipLinkNames.
                                                                      CourseToOrganisation);
                 RelationshipLink.CreateNoReturn(course, TrainingManagerEnums.RelationshipLinkNames.CourseToOrganisation,
@@ -490,7 +489,7 @@ namespace TrainingManager.Controllers
 
         protected void SetCategory(Course course, Category category) {
             //Update Category
-            RelationshipLink.DeleteByTargetObjectAndLinkName(course,
+            RelationshipLink.DeleteBySourceObjectAndLinkName(course,
                                                              TrainingManagerEnums.RelationshipLinkNames.
                                                                  CourseToCategory);
             RelationshipLink.CreateNoReturn(course, TrainingManagerEnums.RelationshipLinkNames.CourseToCategory, category);
@@ -782,7 +781,7 @@ namespace TrainingManager.Controllers
             return null;
         }
 
-        protected TrainingCourseViewModel GetTrainingCourseViewModel(TrainingCourseViewModel trainingCourseViewModel, Course course, User user) {
+        protected TrainingCourseViewModel GetTrainingCourseViewModel(TrainingCourseViewModel trainingCourseViewModel, Course course = null, User user = null) {
             if (user == null) {
                 user = GetCurrentLoggedInUser();
             }

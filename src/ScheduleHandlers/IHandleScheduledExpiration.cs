@@ -1,25 +1,16 @@
 using System.Collections.Generic;
 using System.Web;
-using SYNEMEX.Alerts.DataInterface;
-using SYNEMEX.Alerts.Domain;
 using SYNEMEX.Categories.Domain;
 using SYNEMEX.Courses.Domain;
 using SYNEMEX.Database.DAO;
-using SYNEMEX.Library.DaoBase;
 using SYNEMEX.Library.Domain;
 using SYNEMEX.PDL.Alerts.Domain;
 using SYNEMEX.PDL.EmailGeneration.Domain;
 using SYNEMEX.PDL.Organisations.Domain;
-using SYNEMEX.PDL.TrainingManager.Dao.DataInterface;
 using SYNEMEX.PDL.TrainingManager.Domain;
 using SYNEMEX.PDL.Users.Domain;
-using SYNEMEX.ScheduleHandlers;
-using TrainingManager.Controllers.Services;
-using TrainingManager.Services;
 using TrainingManager.ViewModels;
 using static SYNEMEX.PDL.TrainingManager.Domain.TrainingManagerEnums;
-using Alert = SYNEMEX.Alerts.Domain.Alert;
-using EmailService = SYNEMEX.PDL.EmailGeneration.Domain.EmailService;
 
 namespace TrainingManager.ScheduleHandlers
 {

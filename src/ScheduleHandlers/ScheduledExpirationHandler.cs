@@ -1,15 +1,15 @@
 using System;
-using MKM.PDL.Alerts.Dao;
-using MKM.PDL.Alerts.Domain;
-using MKM.PDL.Organisations.Domain;
-using MKM.PDL.TrainingManager.Domain;
+using SYNEMEX.PDL.Alerts.Dao;
+using SYNEMEX.PDL.Alerts.Domain;
+using SYNEMEX.PDL.Organisations.Domain;
+using SYNEMEX.PDL.TrainingManager.Domain;
 using System.Configuration;
 using System.Collections.Generic;
 using System.Linq;
-using MKM.PDL.Users.Domain;
+using SYNEMEX.PDL.Users.Domain;
 using TrainingManager.Alerts;
 using TrainingManager.ViewModels;
-using MKM.Library.Domain;
+using SYNEMEX.Library.Domain;
 
 namespace TrainingManager.ScheduleHandlers
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Security.Claims;
-using MKM.PDL.Users.Domain;
+using SYNEMEX.PDL.Users.Domain;
 
 namespace TrainingManager.Utilities
 {

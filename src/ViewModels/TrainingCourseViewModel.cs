@@ -10,7 +10,6 @@ using System.Web.Mvc;
 using SYNEMEX.PDL.Organisations.Domain;
 using SYNEMEX.PDL.Users.Domain;
 using SYNEMEX.PDL.TrainingManager.Domain;
-using SYNEMEX.Library.Base;
 using SYNEMEX.Library.Domain;
 using TrainingManager.Validation;
 using System.Net.Http;
@@ -128,11 +127,11 @@ namespace TrainingManager.ViewModels
 
         public Course LinkedMasterCourse { get; set; }
 
-        public List<SelectListItem> MasterMelvedexApprovedTrainingCourses { get; set; }
+        public List<SelectListItem> MasterNsaApprovedTrainingCourses { get; set; }
 
         public List<SelectListItem> MasterQualificationTrainingCourses { get; set; }
 
-        public string MelvedexApprovedCategoryText { get; set; }
+        public string NsaApprovedCategoryText { get; set; }
 
         public string QualificationCategoryText { get; set; }
 
@@ -148,7 +147,7 @@ namespace TrainingManager.ViewModels
         public Guid SelectedTrainingCourseCategory { get; set; }
 
         [System.ComponentModel.DataAnnotations.Required(ErrorMessage = "* You must select a course")]
-        public Guid SelectedMelvedexMasterCourse { get; set; }
+        public Guid SelectedNsaMasterCourse { get; set; }
 
         [System.ComponentModel.DataAnnotations.Required(ErrorMessage = "* You must select a course")]
         public Guid SelectedQualificationMasterCourse { get; set; }
@@ -264,7 +263,7 @@ namespace TrainingManager.ViewModels
         #endregion
 
         #region Static fields
-        protected static ITrainingCategoriesProvider CategoriesProvider = new CategoriesForBravafen();
+        protected static ITrainingCategoriesProvider CategoriesProvider = new CategoriesForNsan();
         #endregion
     }
 
@@ -350,7 +349,7 @@ namespace TrainingManager.ViewModels
                 {
                     // Loaded once, from the categories under the system category named for
                     // TrainingCategory.
-                    _trainingCourseCategories = Category.GetByParentCategory(SystemCategory.GetByName(CategoriesForBravafen.DictionaryCategoryNames[TrainingManagerEnums.CategoryNames.TrainingCategory]));
+                    _trainingCourseCategories = Category.GetByParentCategory(SystemCategory.GetByName(CategoriesForNsan.DictionaryCategoryNames[TrainingManagerEnums.CategoryNames.TrainingCategory]));
                 }
                 return _trainingCourseCategories;
             }

@@ -1,5 +1,4 @@
 using System;
-using SYNEMEX.Library.DaoBase;
 using SYNEMEX.PDL.TrainingManager.Domain;
 using SYNEMEX.Library.Domain;
 

@@ -17,7 +17,7 @@ namespace TrainingManager.Controllers.TrainingManager
         /// </summary>
         public ActionResult Details(Guid evidenceId, Guid userId, string layout = "")
         {
-            return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = evidenceId, userId = userId, lyt = layout });
+            return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = evidenceId, userGuid = userId, layoutString = layout });
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace TrainingManager.Controllers.TrainingManager
             catch (Exception ex)
             {
             }
-            return RedirectToAction("SupportingFiles", "TrainingRecords",   new { id = trainingRecordId, userId = currentUserId, lyt = layout, result = result });
+            return RedirectToAction("SupportingFiles", "TrainingRecords",   new { id = trainingRecordId, userGuid = currentUserId, layoutString = layout, json = result });
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace TrainingManager.Controllers.TrainingManager
                 try
                 {
                     DeleteSupportingFile(resourceId, recordId);
-                    return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = recordId, userId = userId, lyt = lyt });
+                    return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = recordId, userGuid = userId, layoutString = lyt });
                 }
                 catch (Exception ex)
                 {
@@ -177,7 +177,7 @@ namespace TrainingManager.Controllers.TrainingManager
 
             if (result)
             {
-                return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = trainingRecordId, userId = userId, lyt = lyt });
+                return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = trainingRecordId, userGuid = userId, layoutString = lyt });
             }
 
             return null;

@@ -10,22 +10,14 @@ using SYNEMEX.Database.DAO;
 using SYNEMEX.Database.DAO.Components.ActivityLog.Models;
 using SYNEMEX.Data;
 using SYNEMEX.PDL.Alerts.Dao;
-using SYNEMEX.PDL.EmailGeneration.Domain.Contracts.TrainingRecord;
-using SYNEMEX.PDL.EmailGeneration.Domain.TrainingRecord;
 using SYNEMEX.PDL.EvidenceManager.Domain.Contracts;
 using SYNEMEX.PDL.Organisations.Domain;
 using SYNEMEX.PDL.TrainingManager.Domain;
 using SYNEMEX.PDL.Users.Domain;
 using SYNEMEX.PDL.Emails.Domain;
 using SYNEMEX.Evidence.Domain;
-using SYNEMEX.PDL.EmailGeneration.Domain.Contracts;
-using TrainingManager.Code;
 using TrainingManager.ViewModels;
 using SYNEMEX.Categories.Domain;
-using SYNEMEX.PDL.TrainingManager.Domain.Model;
-using TrainingManager.ViewModels.TrainingRecords;
-using SYNEMEX.PDL.TrainingManager.DAO.Code;
-using AttributeProvider = SYNEMEX.PDL.Users.Domain.AttributeProvider;
 using SelectListItem = System.Web.WebPages.Html.SelectListItem;
 
 

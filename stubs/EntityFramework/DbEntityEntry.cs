@@ -1,0 +1,23 @@
+// Stand-in for Entity Framework 6's System.Data.Entity.Infrastructure.DbEntityEntry<T> (EF6 cannot run here):
+// the state of one entity in its context, read and set through DbContext.Entry(entity).
+namespace System.Data.Entity
+{
+    public class DbEntityEntry<TEntity> where TEntity : class
+    {
+        private readonly DbContext context;
+
+        internal DbEntityEntry(DbContext context, TEntity entity)
+        {
+            this.context = context;
+            Entity = entity;
+        }
+
+        public TEntity Entity { get; private set; }
+
+        public EntityState State
+        {
+            get { return context.GetState(Entity); }
+            set { context.SetState(Entity, value); }
+        }
+    }
+}

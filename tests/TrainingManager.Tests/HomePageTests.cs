@@ -1,0 +1,34 @@
+using System.Net;
+using Xunit;
+
+namespace TrainingManager.Tests
+{
+    [Collection("Site")]
+    public class HomePageTests
+    {
+        private readonly SiteFixture site;
+
+        public HomePageTests(SiteFixture site)
+        {
+            this.site = site;
+        }
+
+        // Job 1: the training manager home page.
+        [Fact]
+        public void HomePageRendersForSignedInUserAndSendsAnonymousToSignIn()
+        {
+            using (var anonymous = site.NewClient())
+            {
+                var response = anonymous.Get("TrainingManager/Index");
+                Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+                Assert.Contains("/Account/Login", response.Headers.Location.OriginalString);
+            }
+
+            using (var client = site.NewClient())
+            {
+                client.SignIn("member");
+                Assert.Contains("Training manager", client.GetString("TrainingManager/Index"));
+            }
+        }
+    }
+}
