@@ -2139,7 +2139,7 @@ order by c.title {3}
                 innerString += ", \"resources\" : [";
                 foreach (var resource in resourceList) {
                     var resourceSafeName = CheckForTimestampAndStrip(resource.FileName);
-                    var extension = GetFileExtension(resource.FileName);
+                    var extension = GetFileExtension(resourceSafeName);
                     var resourceId = resource.Id;
                     var trainingRecordId = evidence != null ? evidence.Id : new Guid(Guid.Empty.ToString());
                     innerString += "{";

@@ -118,14 +118,16 @@ namespace TrainingManager.ScheduleHandlers
             // Organisation must be set on the view model or this throws; a missing Id becomes
             // Guid.Empty, which yields no alert managers.
             var orgId = trainingRecordViewModel.Organisation.Id.GetValueOrDefault();
-            var createdByUserId = trainingRecordViewModel.CreatedByUserId;
+            // The view model's CreatedByUserId is the signed-in admin, so the creator is read from the stored record.
+            var createdByUserId = TrainingRecordsProvider.GetById(trainingRecordViewModel.Id.GetValueOrDefault()).CreatedByUserId;
+            var creator = User.GetById(createdByUserId);
 
             var sendEmail = true;
             var sendOnline = true;
             var sendToUserAdmin = false;
             var sendToUser = true;
             // The admin copy is skipped when the record's creator is its owner.
-            var isCreatorUser = trainingRecordViewModel.CreatedByUserId.Equals(user.Id);
+            var isCreatorUser = createdByUserId.Equals(user.Id);
 
             // Without the config switch, defaults stand: owner only, by email and online.
             if (CanAccessAlertsManagerConfigSetting)
@@ -204,8 +206,8 @@ namespace TrainingManager.ScheduleHandlers
                     }
                     if (sendToUserAdmin && !isCreatorUser)
                     {
-                        // Takes the same recipient arguments as the owner email above.
-                        EmailGenerator.SendTrainingRecordExpirationEmail(orgId, user.Id.GetValueOrDefault(), user.FirstName, user.LastName, user.Email,
+                        // The copy goes to the record's creator, as the admin alert above.
+                        EmailGenerator.SendTrainingRecordExpirationEmail(orgId, creator.Id.GetValueOrDefault(), creator.FirstName, creator.LastName, creator.Email,
                                ConfigurationManager.AppSettings["SystemName"] ?? "",
                                ConfigurationManager.AppSettings["SystemUrl"] ?? "",
                                trainingRecordViewModel.Name,

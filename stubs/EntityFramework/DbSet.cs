@@ -1,5 +1,5 @@
-// Stand-in for Entity Framework 6's System.Data.Entity.DbSet<T> (EF6 cannot run here): loads all rows of
-// the entity's table once, tracks them in its DbContext, and runs LINQ over that list in memory.
+// Stand-in for Entity Framework 6's System.Data.Entity.DbSet<T> (EF6 cannot run here): each query reads all
+// rows of the entity's table, tracks them in its DbContext, and runs LINQ over that list in memory.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,35 +26,33 @@ namespace System.Data.Entity
             this.context = context;
         }
 
-        private List<TEntity> Items
+        /// <summary>
+        /// Reads the table afresh, as each EF query goes to the database; rows this context already
+        /// tracks keep their tracked instance.
+        /// </summary>
+        private List<TEntity> Load()
         {
-            get
+            var loaded = new List<TEntity>();
+            var map = EntityMap.For(typeof(TEntity));
+            using (var connection = SqliteDatabase.Open())
+            using (var command = connection.CreateCommand())
             {
-                if (items == null)
-                {
-                    var loaded = new List<TEntity>();
-                    var map = EntityMap.For(typeof(TEntity));
-                    using (var connection = SqliteDatabase.Open())
-                    using (var command = connection.CreateCommand())
-                    {
-                        command.CommandText = "SELECT * FROM " + map.QuotedTable;
-                        using (var reader = command.ExecuteReader())
-                            while (reader.Read()) loaded.Add((TEntity)map.Materialize(reader));
-                    }
-                    items = context.TrackLoaded(map, loaded);
-                    query = items.AsQueryable();
-                }
-                return items;
+                command.CommandText = "SELECT * FROM " + map.QuotedTable;
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read()) loaded.Add((TEntity)map.Materialize(reader));
             }
+            items = context.TrackLoaded(map, loaded);
+            query = items.AsQueryable();
+            return items;
         }
 
-        private IQueryable<TEntity> Query { get { return Items != null ? query : null; } }
+        private List<TEntity> Items { get { return items ?? Load(); } }
 
         public Type ElementType { get { return typeof(TEntity); } }
-        public Expression Expression { get { return Query.Expression; } }
-        public IQueryProvider Provider { get { return Query.Provider; } }
+        public Expression Expression { get { Load(); return query.Expression; } }
+        public IQueryProvider Provider { get { if (query == null) Load(); return query.Provider; } }
 
-        public IEnumerator<TEntity> GetEnumerator() { return Items.GetEnumerator(); }
+        public IEnumerator<TEntity> GetEnumerator() { return Load().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
         public virtual TEntity Add(TEntity entity)
