@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading;
 using System.Web;
 using System.Web.Http;
+using System.Web.Configuration;
 using System.Web.Mvc;
 using System.Web.Routing;
 using TrainingManager.ScheduleHandlers;
@@ -36,6 +38,9 @@ namespace TrainingManager
         {
             try
             {
+                // The timer's thread takes the site's culture (system.web/globalization), as requests do.
+                var globalization = (GlobalizationSection)WebConfigurationManager.GetSection("system.web/globalization");
+                Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo(globalization.Culture);
                 new ScheduledExpirationHandler().SendExpiryNotifications();
             }
             catch (Exception e)

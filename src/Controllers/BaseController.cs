@@ -1782,7 +1782,7 @@ order by c.title {3}
                         Type = "Archived Record",
                         UserId = evidence.OwnerId,
                         BeforeValue = "Active",
-                        CourseId = course.Id,
+                        CourseId = course?.Id,
                         AfterValue = "Inactive",
                         CreatedBy = GetCurrentLoggedInUser().Id,
                         Reason = reason

@@ -283,13 +283,13 @@ namespace TrainingManager.Controllers.TrainingManager
 
                 this.SaveTrainingRecord(viewModel, "");
 
-                TempData["CreateSuccessTrainingRecord"] = NotificationSuccessMessage +
-                                                          "'" + viewModel.Name + "'";
+                TempData["CreateSuccessTrainingRecord"] = String.Format(NotificationSuccessMessage, NotificationCreatedText,
+                                                          "'" + viewModel.Name + "'");
                 return RedirectToAction("Index", viewModel);
             }
             catch (Exception ex)
             {
-                TempData["CreateErrorTrainingRecord"] = NotificationErrorMessage + ": " +
+                TempData["CreateErrorTrainingRecord"] = String.Format(NotificationErrorMessage, NotificationCreatingText, "'" + viewModel.Name + "'") + ": " +
                                                         Environment.NewLine + ex.Message;
                 return View("Create", "_BlankNo_HeadLogoToolbar", viewModel);
             }
@@ -394,6 +394,7 @@ namespace TrainingManager.Controllers.TrainingManager
                 var evidenceRecord = EvidenceRecord.GetById(id);
                
                 DeleteTrainingRecord(evidenceRecord, true);
+                TempData["DeleteSuccessTrainingRecord"] = String.Format(NotificationSuccessMessage, NotificationDeletedText, "training record");
 
                 return RedirectToAction("Index");
             }
@@ -415,6 +416,7 @@ namespace TrainingManager.Controllers.TrainingManager
             try
             {
                 TrainingRecordsProvider.DeleteAllTrainingRecordsForUser(userGuid);
+                TempData["DeleteSuccessTrainingRecord"] = String.Format(NotificationSuccessMessage, NotificationDeletedText, "all training records");
             }
             catch (Exception)
             {
