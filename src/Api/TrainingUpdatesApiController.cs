@@ -51,9 +51,9 @@ namespace TrainingManager.Api
 
     /// <summary>
     /// For the course's active records linked to the organisation: the expiry date from the
-    /// completion date and the course's expiry period, or with max the current expiry date capped
-    /// at the course's maximum expiry (the validity date). Overridden expiry dates stay when
-    /// excludeOverride is set.
+    /// completion date and the course's expiry period (no longer cut to the validity date), or with
+    /// max the current expiry date capped at the course's maximum expiry (the validity date).
+    /// Overridden expiry dates stay when excludeOverride is set.
     /// </summary>
     private IHttpActionResult UpdateRecords(Guid organisationId, Guid courseId,
       bool excludeOverride, bool max)
@@ -105,6 +105,7 @@ namespace TrainingManager.Api
             expiryDate = TrainingRecordsProvider.CalculateExpiryDate(
               record.CompletedDate, course.ExpiryPeriodUnit, course.ExpiryPeriodValue);
             expiryDateOverride = false;
+            validityOverride = false;
           }
 
           if (expiryDate == record.ExpiryDate && validityDate == record.ValidityDate &&
