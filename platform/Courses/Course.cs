@@ -43,7 +43,6 @@ namespace SYNEMEX.Courses.Domain
         public string SubGroupName { get; set; }
         public bool? AllowApiUpdate { get; set; }
         public bool? ExpiryLimit { get; set; }
-        public DateTime? LastUpdated { get; set; }
 
         public static Course GetById(Guid id)
         {
@@ -53,7 +52,6 @@ namespace SYNEMEX.Courses.Domain
         public void Save()
         {
             var isNew = Id == null || GetById(Id.Value) == null;
-            LastUpdated = DateTime.Now;
             Store.Save(this, isNew);
         }
     }

@@ -10,7 +10,6 @@ namespace System.Data.Entity
 {
     internal interface IInternalSet
     {
-        bool IsLoaded { get; }
         void Include(object entity);
         void Exclude(object entity);
     }
@@ -90,8 +89,6 @@ namespace System.Data.Entity
             return Items.FirstOrDefault(e => map.KeyString(e) == wanted && context.GetState(e) != EntityState.Deleted)
                    ?? (TEntity)context.FindAdded(map, wanted);
         }
-
-        bool IInternalSet.IsLoaded { get { return items != null; } }
 
         void IInternalSet.Include(object entity)
         {
