@@ -14,7 +14,7 @@ namespace TrainingManager
     public class MvcApplication : HttpApplication
     {
         /// <summary>Runs the expiry notifications soon after start, then once a day; kept alive here.</summary>
-        private static Timer expiryTimer;
+        private static Timer _expiryTimer;
 
         protected void Application_Start()
         {
@@ -31,7 +31,7 @@ namespace TrainingManager
 
             SYNEMEX.Library.Domain.IoC.RegisterDefaults();
 
-            expiryTimer = new Timer(_ => SendExpiryNotifications(), null, TimeSpan.FromSeconds(30), TimeSpan.FromHours(24));
+            _expiryTimer = new Timer(_ => SendExpiryNotifications(), null, TimeSpan.FromSeconds(30), TimeSpan.FromHours(24));
         }
 
         private static void SendExpiryNotifications()

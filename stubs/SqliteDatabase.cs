@@ -40,24 +40,5 @@ namespace TrainingManager.Stubs
             }
             return connection;
         }
-
-        /// <summary>Makes a new database file from the given SQL scripts, on a plain connection.</summary>
-        public static void Create(string filePath, params string[] sqlScriptPaths)
-        {
-            if (File.Exists(filePath)) File.Delete(filePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath)));
-            using (var connection = new SQLiteConnection("Data Source=" + filePath + ";BinaryGUID=False"))
-            {
-                connection.Open();
-                foreach (var script in sqlScriptPaths)
-                {
-                    using (var command = connection.CreateCommand())
-                    {
-                        command.CommandText = File.ReadAllText(script);
-                        command.ExecuteNonQuery();
-                    }
-                }
-            }
-        }
     }
 }

@@ -70,7 +70,6 @@ namespace SYNEMEX.PDL.Alerts.Dao
     public class AlertContext : DbContext
     {
         public DbSet<Alert> Alerts { get; set; }
-        public DbSet<AlertManager> AlertManagers { get; set; }
     }
 
     public class AlertDao

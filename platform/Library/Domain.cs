@@ -76,11 +76,6 @@ namespace SYNEMEX.Library.Domain
             Create(source, linkName, target);
         }
 
-        public static void DeleteByTargetObjectAndLinkName(ISynemexIdentifiable target, string linkName)
-        {
-            Store.Delete(GetByTargetObjectAndLinkName(target, linkName));
-        }
-
         public static void DeleteBySourceObjectAndLinkName(ISynemexIdentifiable source, string linkName)
         {
             Store.Delete(GetBySourceObjectAndLinkName(source, linkName));
@@ -119,13 +114,13 @@ namespace SYNEMEX.Library.Domain
     /// </summary>
     public static class IoC
     {
-        static readonly Dictionary<string, Func<object>> Registrations = new Dictionary<string, Func<object>>();
+        static readonly Dictionary<string, Func<object>> _registrations = new Dictionary<string, Func<object>>();
 
         public static void Register<TService>(Func<TService> create) where TService : class
         {
-            lock (Registrations)
+            lock (_registrations)
             {
-                Registrations[typeof(TService).Name] = create;
+                _registrations[typeof(TService).Name] = create;
             }
         }
 
@@ -137,9 +132,9 @@ namespace SYNEMEX.Library.Domain
         public static object Resolve(string name)
         {
             Func<object> create;
-            lock (Registrations)
+            lock (_registrations)
             {
-                if (!Registrations.TryGetValue(name, out create))
+                if (!_registrations.TryGetValue(name, out create))
                 {
                     throw new InvalidOperationException("Nothing is registered for " + name);
                 }

@@ -18,7 +18,7 @@ namespace SYNEMEX.PDL.TrainingManager.Domain
     /// </summary>
     public class TrainingRecordsProvider : ITrainingRecordsProvider
     {
-        static readonly Random Random = new Random();
+        static readonly Random _random = new Random();
 
         public EvidenceRecord GetById(Guid id)
         {
@@ -62,9 +62,9 @@ namespace SYNEMEX.PDL.TrainingManager.Domain
         public string GenerateReferenceId()
         {
             const string characters = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
-            lock (Random)
+            lock (_random)
             {
-                return "TR-" + DateTime.Now.ToString("yyyyMMdd") + "-" + new string(Enumerable.Range(0, 6).Select(i => characters[Random.Next(characters.Length)]).ToArray());
+                return "TR-" + DateTime.Now.ToString("yyyyMMdd") + "-" + new string(Enumerable.Range(0, 6).Select(i => characters[_random.Next(characters.Length)]).ToArray());
             }
         }
 

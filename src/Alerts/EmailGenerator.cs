@@ -164,7 +164,7 @@ namespace TrainingManager.Alerts
                     // spaces included.
                     ccRecipients.AddRange(emailSetting.EmailText.Split(','));
                     // Role names must match exactly, case included.
-                    var userRoles = emailSetting.Roles.Split(',');
+                    var userRoles = emailSetting.Roles.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     if (userRoles.Any())
                     {
                         //Need to add this string to the start of an sql statement that uses it

@@ -11,6 +11,8 @@ INSERT INTO aspnet_Users (UserId, UserName, FirstName, LastName) VALUES ('0c0000
 INSERT INTO aspnet_Membership (UserId, Email) VALUES ('0c000000-0000-0000-0000-000000000002', 'member@northfield.example');
 INSERT INTO aspnet_Users (UserId, UserName, FirstName, LastName) VALUES ('0c000000-0000-0000-0000-000000000003', 'manager', 'Logan', 'Manager');
 INSERT INTO aspnet_Membership (UserId, Email) VALUES ('0c000000-0000-0000-0000-000000000003', 'manager@northfield.example');
+INSERT INTO aspnet_Roles (RoleId, RoleName) VALUES ('0f100000-0000-0000-0000-000000000001', 'SystemAdmin');
+INSERT INTO aspnet_UsersInRoles (UserId, RoleId) VALUES ('0c000000-0000-0000-0000-000000000001', '0f100000-0000-0000-0000-000000000001');
 INSERT INTO BusinessRoles (Id, Name) VALUES ('0f000000-0000-0000-0000-000000000001', 'EmployerAdmin');
 INSERT INTO BusinessRoles (Id, Name) VALUES ('0f000000-0000-0000-0000-000000000002', 'SystemAdmin');
 INSERT INTO BusinessRoles (Id, Name) VALUES ('0f000000-0000-0000-0000-000000000003', 'AdminManageTrainingCoursesAccess');

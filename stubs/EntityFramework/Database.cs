@@ -45,13 +45,6 @@ namespace System.Data.Entity
             return result;
         }
 
-        public int ExecuteSqlCommand(string sql, params object[] parameters)
-        {
-            using (var connection = SqliteDatabase.Open())
-            using (var command = CreateCommand(connection, sql, parameters))
-                return command.ExecuteNonQuery();
-        }
-
         private static PropertyInfo FindProperty(Type type, string column)
         {
             var properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)

@@ -26,9 +26,9 @@ namespace System.Data.Entity
             public int GetHashCode(object obj) { return RuntimeHelpers.GetHashCode(obj); }
         }
 
-        private readonly Dictionary<Type, IInternalSet> sets = new Dictionary<Type, IInternalSet>();
-        private readonly List<Tracked> order = new List<Tracked>();
-        private readonly Dictionary<object, Tracked> tracked = new Dictionary<object, Tracked>(new ByReference());
+        private readonly Dictionary<Type, IInternalSet> _sets = new Dictionary<Type, IInternalSet>();
+        private readonly List<Tracked> _order = new List<Tracked>();
+        private readonly Dictionary<object, Tracked> _tracked = new Dictionary<object, Tracked>(new ByReference());
 
         public DbContext()
         {
@@ -41,8 +41,6 @@ namespace System.Data.Entity
                 if (setter != null) setter.Invoke(this, new object[] { GetSet(type.GetGenericArguments()[0]) });
             }
         }
-
-        public DbContext(string nameOrConnectionString) : this() { }
 
         public Database Database { get; private set; }
 
@@ -59,7 +57,7 @@ namespace System.Data.Entity
 
         public virtual int SaveChanges()
         {
-            var pending = order.Where(t => t.State != EntityState.Unchanged || Changed(t).Any()).ToList();
+            var pending = _order.Where(t => t.State != EntityState.Unchanged || Changed(t).Any()).ToList();
             if (pending.Count == 0) return 0;
             var rows = 0;
             using (var connection = SqliteDatabase.Open())
@@ -97,11 +95,11 @@ namespace System.Data.Entity
         private IInternalSet GetSet(Type entityType)
         {
             IInternalSet set;
-            if (!sets.TryGetValue(entityType, out set))
+            if (!_sets.TryGetValue(entityType, out set))
             {
                 set = (IInternalSet)Activator.CreateInstance(typeof(DbSet<>).MakeGenericType(entityType),
                     BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { this }, null);
-                sets[entityType] = set;
+                _sets[entityType] = set;
             }
             return set;
         }
@@ -113,7 +111,7 @@ namespace System.Data.Entity
         {
             var known = new Dictionary<string, Tracked>();
             if (map.Keys.Count > 0)
-                foreach (var t in order.Where(t => t.Map == map && t.State != EntityState.Added))
+                foreach (var t in _order.Where(t => t.Map == map && t.State != EntityState.Added))
                     known[map.KeyString(t.Entity)] = t;
             var result = new List<TEntity>(loaded.Count);
             foreach (var entity in loaded)
@@ -126,31 +124,18 @@ namespace System.Data.Entity
                 }
                 var t = new Tracked { Entity = entity, Map = map, State = EntityState.Unchanged };
                 t.Snapshot = TakeSnapshot(t);
-                order.Add(t);
-                tracked[entity] = t;
+                _order.Add(t);
+                _tracked[entity] = t;
                 result.Add(entity);
             }
             return result;
-        }
-
-        internal object FindAdded(EntityMap map, string keyString)
-        {
-            var t = order.FirstOrDefault(x => x.Map == map && x.State == EntityState.Added && map.KeyString(x.Entity) == keyString);
-            return t != null ? t.Entity : null;
-        }
-
-        internal EntityState GetState(object entity)
-        {
-            Tracked t;
-            if (!tracked.TryGetValue(entity, out t)) return EntityState.Detached;
-            return t.State == EntityState.Unchanged && Changed(t).Any() ? EntityState.Modified : t.State;
         }
 
         internal void SetState(object entity, EntityState state)
         {
             if (entity == null) throw new ArgumentNullException("entity");
             Tracked t;
-            if (!tracked.TryGetValue(entity, out t))
+            if (!_tracked.TryGetValue(entity, out t))
             {
                 if (state == EntityState.Detached) return;
                 t = new Tracked { Entity = entity, Map = EntityMap.For(entity.GetType()), State = state };
@@ -158,12 +143,12 @@ namespace System.Data.Entity
                 {
                     // another instance with the same key gives way to this one (an entity bound from a form)
                     var key = t.Map.Keys.Count > 0 ? t.Map.KeyString(entity) : null;
-                    var same = key == null ? null : order.FirstOrDefault(x => x.Map == t.Map && x.State != EntityState.Added && t.Map.KeyString(x.Entity) == key);
+                    var same = key == null ? null : _order.FirstOrDefault(x => x.Map == t.Map && x.State != EntityState.Added && t.Map.KeyString(x.Entity) == key);
                     if (same != null) Forget(same);
                     SetFor(t).Include(entity);
                 }
-                order.Add(t);
-                tracked[entity] = t;
+                _order.Add(t);
+                _tracked[entity] = t;
             }
             else if (state == EntityState.Detached)
             {
@@ -185,8 +170,8 @@ namespace System.Data.Entity
 
         private void Forget(Tracked t)
         {
-            tracked.Remove(t.Entity);
-            order.Remove(t);
+            _tracked.Remove(t.Entity);
+            _order.Remove(t);
             SetFor(t).Exclude(t.Entity);
         }
 

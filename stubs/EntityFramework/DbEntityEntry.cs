@@ -1,14 +1,14 @@
 // Stand-in for Entity Framework 6's System.Data.Entity.Infrastructure.DbEntityEntry<T> (EF6 cannot run here):
-// the state of one entity in its context, read and set through DbContext.Entry(entity).
+// the state of one entity in its context, set through DbContext.Entry(entity).
 namespace System.Data.Entity
 {
     public class DbEntityEntry<TEntity> where TEntity : class
     {
-        private readonly DbContext context;
+        private readonly DbContext _context;
 
         internal DbEntityEntry(DbContext context, TEntity entity)
         {
-            this.context = context;
+            _context = context;
             Entity = entity;
         }
 
@@ -16,8 +16,7 @@ namespace System.Data.Entity
 
         public EntityState State
         {
-            get { return context.GetState(Entity); }
-            set { context.SetState(Entity, value); }
+            set { _context.SetState(Entity, value); }
         }
     }
 }

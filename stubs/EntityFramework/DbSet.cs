@@ -16,13 +16,13 @@ namespace System.Data.Entity
 
     public class DbSet<TEntity> : IQueryable<TEntity>, IEnumerable<TEntity>, IInternalSet where TEntity : class
     {
-        private readonly DbContext context;
-        private List<TEntity> items;
-        private IQueryable<TEntity> query;
+        private readonly DbContext _context;
+        private List<TEntity> _items;
+        private IQueryable<TEntity> _query;
 
         internal DbSet(DbContext context)
         {
-            this.context = context;
+            _context = context;
         }
 
         /// <summary>
@@ -40,36 +40,27 @@ namespace System.Data.Entity
                 using (var reader = command.ExecuteReader())
                     while (reader.Read()) loaded.Add((TEntity)map.Materialize(reader));
             }
-            items = context.TrackLoaded(map, loaded);
-            query = items.AsQueryable();
-            return items;
+            _items = _context.TrackLoaded(map, loaded);
+            _query = _items.AsQueryable();
+            return _items;
         }
 
-        private List<TEntity> Items { get { return items ?? Load(); } }
-
         public Type ElementType { get { return typeof(TEntity); } }
-        public Expression Expression { get { Load(); return query.Expression; } }
-        public IQueryProvider Provider { get { if (query == null) Load(); return query.Provider; } }
+        public Expression Expression { get { Load(); return _query.Expression; } }
+        public IQueryProvider Provider { get { if (_query == null) Load(); return _query.Provider; } }
 
         public IEnumerator<TEntity> GetEnumerator() { return Load().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
         public virtual TEntity Add(TEntity entity)
         {
-            context.SetState(entity, EntityState.Added);
+            _context.SetState(entity, EntityState.Added);
             return entity;
-        }
-
-        public virtual IEnumerable<TEntity> AddRange(IEnumerable<TEntity> entities)
-        {
-            var list = entities.ToList();
-            foreach (var entity in list) Add(entity);
-            return list;
         }
 
         public virtual TEntity Remove(TEntity entity)
         {
-            context.SetState(entity, EntityState.Deleted);
+            _context.SetState(entity, EntityState.Deleted);
             return entity;
         }
 
@@ -80,24 +71,14 @@ namespace System.Data.Entity
             return list;
         }
 
-        public virtual TEntity Find(params object[] keyValues)
-        {
-            var map = EntityMap.For(typeof(TEntity));
-            if (map.Keys.Count == 0 || keyValues == null || keyValues.Length != map.Keys.Count)
-                throw new ArgumentException("Find needs one value for each key property of " + typeof(TEntity).Name + ".");
-            var wanted = map.KeyString(keyValues.Select((v, i) => EntityMap.FromDb(v, map.Keys[i].Property.PropertyType)).ToArray());
-            return Items.FirstOrDefault(e => map.KeyString(e) == wanted && context.GetState(e) != EntityState.Deleted)
-                   ?? (TEntity)context.FindAdded(map, wanted);
-        }
-
         void IInternalSet.Include(object entity)
         {
-            if (items != null && !items.Any(e => ReferenceEquals(e, entity))) items.Add((TEntity)entity);
+            if (_items != null && !_items.Any(e => ReferenceEquals(e, entity))) _items.Add((TEntity)entity);
         }
 
         void IInternalSet.Exclude(object entity)
         {
-            if (items != null) items.RemoveAll(e => ReferenceEquals(e, entity));
+            if (_items != null) _items.RemoveAll(e => ReferenceEquals(e, entity));
         }
     }
 }

@@ -25,8 +25,8 @@ namespace System.Data.Entity
 
     internal sealed class EntityMap
     {
-        private static readonly ConcurrentDictionary<Type, EntityMap> Maps = new ConcurrentDictionary<Type, EntityMap>();
-        private static readonly ConcurrentDictionary<string, HashSet<string>> TableColumns = new ConcurrentDictionary<string, HashSet<string>>();
+        private static readonly ConcurrentDictionary<Type, EntityMap> _maps = new ConcurrentDictionary<Type, EntityMap>();
+        private static readonly ConcurrentDictionary<string, HashSet<string>> _tableColumns = new ConcurrentDictionary<string, HashSet<string>>();
 
         public Type Type;
         public string Table;
@@ -35,7 +35,7 @@ namespace System.Data.Entity
 
         public string QuotedTable { get { return "[" + Table + "]"; } }
 
-        public static EntityMap For(Type type) { return Maps.GetOrAdd(type, Build); }
+        public static EntityMap For(Type type) { return _maps.GetOrAdd(type, Build); }
 
         private static EntityMap Build(Type type)
         {
@@ -88,18 +88,13 @@ namespace System.Data.Entity
         /// <summary>A text form of the entity's key, equal for equal keys (Guids and strings compared without case).</summary>
         public string KeyString(object entity)
         {
-            return Keys.Count == 0 ? null : KeyString(Keys.Select(k => k.Get(entity)).ToArray());
-        }
-
-        public string KeyString(object[] values)
-        {
-            return string.Join("\u0001", values.Select(v => Convert.ToString(ToDb(v), CultureInfo.InvariantCulture).ToLowerInvariant()));
+            return Keys.Count == 0 ? null : string.Join("\u0001", Keys.Select(k => Convert.ToString(ToDb(k.Get(entity)), CultureInfo.InvariantCulture).ToLowerInvariant()));
         }
 
         /// <summary>The columns of the table in the data file, read once (an empty set when the table is missing).</summary>
         public HashSet<string> TableColumnNames(SQLiteConnection connection)
         {
-            return TableColumns.GetOrAdd(SqliteDatabase.FilePath + "|" + Table.ToLowerInvariant(), _ =>
+            return _tableColumns.GetOrAdd(SqliteDatabase.FilePath + "|" + Table.ToLowerInvariant(), _ =>
             {
                 var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 using (var command = connection.CreateCommand())

@@ -15,8 +15,6 @@ namespace PagedList
         int TotalItemCount { get; }
         bool HasPreviousPage { get; }
         bool HasNextPage { get; }
-        bool IsFirstPage { get; }
-        bool IsLastPage { get; }
     }
 
     public interface IPagedList<out T> : IPagedList, IEnumerable<T>
@@ -25,7 +23,7 @@ namespace PagedList
 
     public class PagedList<T> : IPagedList<T>
     {
-        private readonly List<T> page;
+        private readonly List<T> _page;
 
         public PagedList(IEnumerable<T> source, int pageNumber, int pageSize)
         {
@@ -36,7 +34,7 @@ namespace PagedList
             PageSize = pageSize;
             TotalItemCount = all.Count;
             PageCount = TotalItemCount > 0 ? (int)Math.Ceiling(TotalItemCount / (double)pageSize) : 0;
-            page = all.Skip((pageNumber - 1) * pageSize).Take(pageSize).ToList();
+            _page = all.Skip((pageNumber - 1) * pageSize).Take(pageSize).ToList();
         }
 
         public int PageNumber { get; private set; }
@@ -45,10 +43,8 @@ namespace PagedList
         public int TotalItemCount { get; private set; }
         public bool HasPreviousPage { get { return PageNumber > 1; } }
         public bool HasNextPage { get { return PageNumber < PageCount; } }
-        public bool IsFirstPage { get { return PageNumber == 1; } }
-        public bool IsLastPage { get { return PageNumber >= PageCount; } }
 
-        public IEnumerator<T> GetEnumerator() { return page.GetEnumerator(); }
+        public IEnumerator<T> GetEnumerator() { return _page.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 

@@ -1,5 +1,6 @@
-// Stand-in for the platform's role service, which is not rebuilt here: answers ASP.NET roles from the
-// platform's business roles (BusinessRoles, BusinessRoleUsers); a business role named X is the role BR_X.
+// Stand-in for the platform's role service, which is not rebuilt here: answers the ASP.NET roles a user holds
+// (aspnet_Roles, aspnet_UsersInRoles) and the platform's business roles (BusinessRoles, BusinessRoleUsers);
+// a business role named X is the role BR_X.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,10 @@ namespace TrainingManager.Stubs.SignIn
                     "SELECT DISTINCT 'BR_' || r.Name FROM BusinessRoles r " +
                     "JOIN BusinessRoleUsers ru ON ru.BusinessRole = r.Id " +
                     "JOIN aspnet_Users u ON u.UserId = ru.[User] " +
+                    "WHERE u.UserName = @name COLLATE NOCASE " +
+                    "UNION SELECT r.RoleName FROM aspnet_Roles r " +
+                    "JOIN aspnet_UsersInRoles ur ON ur.RoleId = r.RoleId " +
+                    "JOIN aspnet_Users u ON u.UserId = ur.UserId " +
                     "WHERE u.UserName = @name COLLATE NOCASE";
                 command.Parameters.AddWithValue("@name", username);
                 using (var reader = command.ExecuteReader())

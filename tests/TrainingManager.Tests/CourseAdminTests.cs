@@ -17,18 +17,18 @@ namespace TrainingManager.Tests
         private const string Child = "0a000000-0000-0000-0000-000000000002";
         private const string Other = "0d000000-0000-0000-0000-000000000003";
         private const string Licences = "0d000000-0000-0000-0000-000000000006";
-        private readonly SiteFixture site;
+        private readonly SiteFixture _site;
 
         public CourseAdminTests(SiteFixture site)
         {
-            this.site = site;
+            _site = site;
         }
 
         // Job 16: search by name with and without the child organisation, order and pages of ten; others are sent home.
         [Fact]
         public void IndexSearchesAndPagesCourses()
         {
-            using (var member = site.NewClient())
+            using (var member = _site.NewClient())
             {
                 member.SignIn("member");
                 var response = member.Get("TrainingCoursesAdmin/Index");
@@ -178,7 +178,7 @@ namespace TrainingManager.Tests
             }
         }
 
-        // Job 21: keywords are searched, paged, set admin-only, put on the wheel, edited and deleted with their links.
+        // Job 21: keywords are searched, paged, set admin-only (still attached by an administrator), put on the wheel, edited and deleted with their links.
         [Fact]
         public void KeywordsAreSearchedPagedToggledEditedAndDeleted()
         {
@@ -201,6 +201,13 @@ namespace TrainingManager.Tests
 
                 Assert.Equal(HttpStatusCode.Found, Submit(client, "TrainingCoursesAdmin/EditKeyword/" + id, "Keyword=" + prefix + " renamed").StatusCode);
                 Assert.Equal(prefix + " renamed|1|1", Query("SELECT Keyword || '|' || Protected || '|' || Master FROM Keywords WHERE Id = @p", id));
+
+                // an administrator attaches the admin-only keyword on Create and on Edit
+                Create(client, Unique("Admin only"), "Keywords=" + prefix + " renamed");
+                var edited = Unique("Admin only edit");
+                Create(client, edited);
+                Submit(client, "TrainingCoursesAdmin/Edit/" + CourseId(client, edited), "Keywords=" + prefix + " renamed");
+                Assert.Equal("3", Query("SELECT count(*) FROM KeyWordLinkObject WHERE KeyWordId = @p", id));
 
                 Assert.Equal(HttpStatusCode.Found, client.Get("TrainingCoursesAdmin/DeleteKeyword?id=" + id).StatusCode);
                 Assert.DoesNotContain("renamed", client.GetString(search));
@@ -235,7 +242,7 @@ namespace TrainingManager.Tests
 
         private SiteClient Admin()
         {
-            var client = site.NewClient();
+            var client = _site.NewClient();
             client.SignIn("admin");
             return client;
         }
@@ -333,7 +340,7 @@ namespace TrainingManager.Tests
         /// <summary>Runs SQL on the site's database with @p, @p1, @p2 ... as the values; returns the first value as text.</summary>
         private string Query(string sql, params string[] values)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + site.DatabaseFile + ";BinaryGUID=False;Default Timeout=30"))
+            using (var connection = new SQLiteConnection("Data Source=" + _site.DatabaseFile + ";BinaryGUID=False;Default Timeout=30"))
             {
                 connection.Open();
                 using (var command = new SQLiteCommand(sql, connection))

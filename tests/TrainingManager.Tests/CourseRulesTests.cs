@@ -15,11 +15,11 @@ namespace TrainingManager.Tests
     /// <summary>The rules beneath course administration, in-process: the course search and the training-updates recalculation.</summary>
     public class CourseRulesTests
     {
-        private static readonly Guid Parent = new Guid("0a000000-0000-0000-0000-000000000001");
-        private static readonly Guid Child = new Guid("0a000000-0000-0000-0000-000000000002");
+        private static readonly Guid _parent = new Guid("0a000000-0000-0000-0000-000000000001");
+        private static readonly Guid _child = new Guid("0a000000-0000-0000-0000-000000000002");
         private const string Internal = "0d000000-0000-0000-0000-000000000005";
         private const string Licences = "0d000000-0000-0000-0000-000000000006";
-        private static readonly DateTime Completed = new DateTime(2024, 2, 1);
+        private static readonly DateTime _completed = new DateTime(2024, 2, 1);
 
         public CourseRulesTests()
         {
@@ -37,12 +37,12 @@ namespace TrainingManager.Tests
         [InlineData("parent", true, "AN ", null, null, null, "Banksman,Crane Slinger")]
         public void CourseSearchFiltersByOrganisationCategoryStatusAndName(string organisation, bool children, string name, string category, string status, string sort, string expected)
         {
-            AddCourse("Banksman", Parent, Licences, CourseStatus.Inactive);
-            AddCourse("Crane Slinger", Child, Licences, CourseStatus.Active);
-            AddCourse("Abrasive Wheels", Child, Internal, CourseStatus.Active);
-            var selected = organisation == "" ? "" : (organisation == "parent" ? Parent : Child).ToString();
+            AddCourse("Banksman", _parent, Licences, CourseStatus.Inactive);
+            AddCourse("Crane Slinger", _child, Licences, CourseStatus.Active);
+            AddCourse("Abrasive Wheels", _child, Internal, CourseStatus.Active);
+            var selected = organisation == "" ? "" : (organisation == "parent" ? _parent : _child).ToString();
 
-            var found = new BaseController().GetCoursesSummaryData(selected, children, Organisation.GetById(Parent), name, category, status, sort);
+            var found = new BaseController().GetCoursesSummaryData(selected, children, Organisation.GetById(_parent), name, category, status, sort);
             Assert.Equal(expected, string.Join(",", found.Select(c => c.CourseName)));
         }
 
@@ -52,11 +52,11 @@ namespace TrainingManager.Tests
         [InlineData(true, "1 of 1")]
         public void UpdateRecomputesTheExpiryOfTheCoursesActiveRecordsOfTheOrganisation(bool manualOverride, string counted)
         {
-            var course = AddCourse("Scaffold Inspection", Parent, Internal, CourseStatus.Active, 5);
-            var plain = AddRecord(course, Parent, new DateTime(2025, 2, 1), false, validityOverride: true);
-            var overridden = AddRecord(course, Parent, new DateTime(2030, 6, 1), true);
-            var inactive = AddRecord(course, Parent, new DateTime(2025, 2, 1), false, active: false);
-            var otherOrganisation = AddRecord(course, Child, new DateTime(2025, 2, 1), false);
+            var course = AddCourse("Scaffold Inspection", _parent, Internal, CourseStatus.Active, 5);
+            var plain = AddRecord(course, _parent, new DateTime(2025, 2, 1), false, validityOverride: true);
+            var overridden = AddRecord(course, _parent, new DateTime(2030, 6, 1), true);
+            var inactive = AddRecord(course, _parent, new DateTime(2025, 2, 1), false, active: false);
+            var otherOrganisation = AddRecord(course, _child, new DateTime(2025, 2, 1), false);
 
             var answer = Call(course, manualOverride, false);
 
@@ -74,11 +74,11 @@ namespace TrainingManager.Tests
         [InlineData(true, "2 of 2")]
         public void MaxCapsExpiryAtTheMaximumAndSetsTheValidityDate(bool manualOverride, string counted)
         {
-            var course = AddCourse("Confined Space", Parent, Internal, CourseStatus.Active, 5, 4);
+            var course = AddCourse("Confined Space", _parent, Internal, CourseStatus.Active, 5, 4);
             var max = new DateTime(2028, 2, 1);
-            var longer = AddRecord(course, Parent, new DateTime(2029, 2, 1), false);
-            var shorter = AddRecord(course, Parent, new DateTime(2026, 2, 1), false);
-            var overridden = AddRecord(course, Parent, new DateTime(2030, 6, 1), true);
+            var longer = AddRecord(course, _parent, new DateTime(2029, 2, 1), false);
+            var shorter = AddRecord(course, _parent, new DateTime(2026, 2, 1), false);
+            var overridden = AddRecord(course, _parent, new DateTime(2030, 6, 1), true);
 
             var answer = Call(course, manualOverride, true);
 
@@ -88,8 +88,8 @@ namespace TrainingManager.Tests
             if (manualOverride) AssertRecord(overridden, new DateTime(2030, 6, 1), true, null, false);
             else AssertRecord(overridden, max, false, max, true);
 
-            var noMaximum = AddCourse("Asbestos Awareness", Parent, Internal, CourseStatus.Active, 1);
-            var untouched = AddRecord(noMaximum, Parent, new DateTime(2025, 2, 1), false);
+            var noMaximum = AddCourse("Asbestos Awareness", _parent, Internal, CourseStatus.Active, 1);
+            var untouched = AddRecord(noMaximum, _parent, new DateTime(2025, 2, 1), false);
             Assert.StartsWith("0 of 1 ", Call(noMaximum, manualOverride, true));
             AssertRecord(untouched, new DateTime(2025, 2, 1), false, null, false);
         }
@@ -99,8 +99,8 @@ namespace TrainingManager.Tests
             var controller = new TrainingUpdatesApiController();
             var id = course.Id.Value;
             var result = max
-                ? controller.UpdateMaxExpiryDatesByCourseAsync(Parent, id, manualOverride ? "ManualOverride" : null).Result
-                : controller.UpdateExpiryDatesByCourseAsync(Parent, id, manualOverride ? "ManualOverride" : null).Result;
+                ? controller.UpdateMaxExpiryDatesByCourseAsync(_parent, id, manualOverride ? "ManualOverride" : null).Result
+                : controller.UpdateExpiryDatesByCourseAsync(_parent, id, manualOverride ? "ManualOverride" : null).Result;
             return ((OkNegotiatedContentResult<string>)result).Content;
         }
 
@@ -112,14 +112,7 @@ namespace TrainingManager.Tests
             RelationshipLink.Create(course, "CourseToCategory", Category.GetById(new Guid(category)));
             if (maxYears != null)
             {
-                using (var connection = TrainingManager.Stubs.SqliteDatabase.Open())
-                using (var command = connection.CreateCommand())
-                {
-                    command.CommandText = "UPDATE cour_course SET MaxExpiryValue = @value, MaxExpiryUnit = '2' WHERE courseId = @id";
-                    command.Parameters.AddWithValue("@value", maxYears);
-                    command.Parameters.AddWithValue("@id", course.Id.ToString());
-                    command.ExecuteNonQuery();
-                }
+                TestEnvironment.Execute("UPDATE cour_course SET MaxExpiryValue = @p0, MaxExpiryUnit = '2' WHERE courseId = @p1", maxYears, course.Id);
             }
             return course;
         }
@@ -128,7 +121,7 @@ namespace TrainingManager.Tests
         {
             var record = new EvidenceRecord
             {
-                Name = course.Title, OwnerId = new Guid("0c000000-0000-0000-0000-000000000002"), CompletedDate = Completed, ExpiryDate = expiry,
+                Name = course.Title, OwnerId = new Guid("0c000000-0000-0000-0000-000000000002"), CompletedDate = _completed, ExpiryDate = expiry,
                 ExpiryDateOverride = overridden, ValidityOverride = validityOverride, IsActive = active, RecordType = "Other"
             };
             record.Save();

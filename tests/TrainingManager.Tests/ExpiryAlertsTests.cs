@@ -20,11 +20,11 @@ namespace TrainingManager.Tests
     /// </summary>
     public class ExpiryAlertsTests
     {
-        static readonly Guid TopOrganisation = new Guid("0a000000-0000-0000-0000-000000000001");
-        static readonly Guid ChildOrganisation = new Guid("0a000000-0000-0000-0000-000000000002");
-        static readonly Guid Admin = new Guid("0c000000-0000-0000-0000-000000000001");
-        static readonly Guid Member = new Guid("0c000000-0000-0000-0000-000000000002");
-        static readonly string MailFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "mail");
+        static readonly Guid _topOrganisation = new Guid("0a000000-0000-0000-0000-000000000001");
+        static readonly Guid _childOrganisation = new Guid("0a000000-0000-0000-0000-000000000002");
+        static readonly Guid _admin = new Guid("0c000000-0000-0000-0000-000000000001");
+        static readonly Guid _member = new Guid("0c000000-0000-0000-0000-000000000002");
+        static readonly string _mailFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "mail");
 
         public ExpiryAlertsTests()
         {
@@ -38,7 +38,7 @@ namespace TrainingManager.Tests
 
         static EvidenceRecord MakeRecord(string name, Guid creator, int expiresInDays, bool active = true)
         {
-            var record = new EvidenceRecord { Name = name, OwnerId = Member, CreatedByUserId = creator, IsActive = active, CompletedDate = DateTime.Today.AddYears(-1), ExpiryDate = DateTime.Today.AddDays(expiresInDays) };
+            var record = new EvidenceRecord { Name = name, OwnerId = _member, CreatedByUserId = creator, IsActive = active, CompletedDate = DateTime.Today.AddYears(-1), ExpiryDate = DateTime.Today.AddDays(expiresInDays) };
             record.Save();
             return record;
         }
@@ -54,8 +54,8 @@ namespace TrainingManager.Tests
         /// <summary>The .eml files that mention the text, waiting for the background sends.</summary>
         static List<string> MailsAbout(string text, int expected)
         {
-            Func<List<string>> read = () => Directory.Exists(MailFolder)
-                ? Directory.GetFiles(MailFolder, "*.eml").Select(File.ReadAllText).Where(mail => mail.Contains(text)).ToList()
+            Func<List<string>> read = () => Directory.Exists(_mailFolder)
+                ? Directory.GetFiles(_mailFolder, "*.eml").Select(File.ReadAllText).Where(mail => mail.Contains(text)).ToList()
                 : new List<string>();
             for (var i = 0; i < 100 && read().Count < expected; i++) Thread.Sleep(100);
             Thread.Sleep(300);
@@ -64,15 +64,8 @@ namespace TrainingManager.Tests
 
         static void SetAlertManager(bool email, bool online, bool toUser, bool toAdmin)
         {
-            using (var context = new AlertContext())
-            {
-                var manager = context.AlertManagers.First(m => m.OrganisationId == TopOrganisation);
-                manager.Email = email;
-                manager.Online = online;
-                manager.SendToUser = toUser;
-                manager.SendToAdmin = toAdmin;
-                context.SaveChanges();
-            }
+            TestEnvironment.Execute("UPDATE AlertManagers SET Email = @p1, Online = @p2, SendToUser = @p3, SendToAdmin = @p4 WHERE OrganisationId = @p0",
+                _topOrganisation, email, online, toUser, toAdmin);
         }
 
         // Job 25: records expiring today or on the threshold day get an alert and a "trexp" e-mail;
@@ -80,17 +73,17 @@ namespace TrainingManager.Tests
         [Fact]
         public void ScheduleAlertsAndMailsOwnersAndCreatorsOfExpiringRecords()
         {
-            var today = MakeRecord(Unique("Today"), Admin, 0);
-            var threshold = MakeRecord(Unique("Threshold"), Admin, 14);
-            var between = MakeRecord(Unique("Between"), Admin, 5);
-            var archived = MakeRecord(Unique("Archived"), Admin, 0, false);
-            var own = MakeRecord(Unique("Own"), Member, 14);
+            var today = MakeRecord(Unique("Today"), _admin, 0);
+            var threshold = MakeRecord(Unique("Threshold"), _admin, 14);
+            var between = MakeRecord(Unique("Between"), _admin, 5);
+            var archived = MakeRecord(Unique("Archived"), _admin, 0, false);
+            var own = MakeRecord(Unique("Own"), _member, 14);
 
             new ScheduledExpirationHandler().SendExpiryNotifications();
 
-            Assert.Equal(Member, Assert.Single(AlertsFor("'" + today.Name + "' has expired")).RecipientId);
-            Assert.Equal(Member, Assert.Single(AlertsFor("'" + threshold.Name + "' is about to expire")).RecipientId);
-            Assert.Equal(Admin, Assert.Single(AlertsFor("'" + threshold.Name + "' for user 'member' is expiring")).RecipientId);
+            Assert.Equal(_member, Assert.Single(AlertsFor("'" + today.Name + "' has expired")).RecipientId);
+            Assert.Equal(_member, Assert.Single(AlertsFor("'" + threshold.Name + "' is about to expire")).RecipientId);
+            Assert.Equal(_admin, Assert.Single(AlertsFor("'" + threshold.Name + "' for user 'member' is expiring")).RecipientId);
             Assert.Empty(AlertsFor(between.Name));
             Assert.Empty(AlertsFor(archived.Name));
             Assert.Single(AlertsFor(own.Name));
@@ -104,16 +97,33 @@ namespace TrainingManager.Tests
             Assert.Empty(MailsAbout(between.Name, 0));
         }
 
+        // A setting with no copy roles copies its fixed addresses only, and the run goes on to the later records.
+        [Fact]
+        public void EmptyCopyRolesStillMailAndTheRunGoesOn()
+        {
+            TestEnvironment.Execute("DELETE FROM EmailUserlink WHERE UserId = @p0", _member);
+            TestEnvironment.Execute("INSERT INTO EmailUserlink (Id, UserId, EmailText, Roles) VALUES (@p0, @p1, 'records@northfield.example', '')", Guid.NewGuid(), _member);
+            var first = MakeRecord(Unique("NoRoles"), _admin, 14);
+            var later = MakeRecord(Unique("NoRolesLater"), _admin, 14);
+
+            new ScheduledExpirationHandler().SendExpiryNotifications();
+
+            var mail = Assert.Single(MailsAbout(first.Name, 2), m => m.Contains("To: member@northfield.example"));
+            Assert.Contains("records@northfield.example", mail);
+            Assert.DoesNotContain("manager@northfield.example", mail);
+            Assert.Contains(MailsAbout(later.Name, 2), m => m.Contains("To: member@northfield.example"));
+        }
+
         // The organisation's alert manager switches the channels and recipients of the schedule.
         [Fact]
         public void AlertManagerSwitchesScheduleChannels()
         {
             SetAlertManager(email: false, online: true, toUser: false, toAdmin: true);
-            var record = MakeRecord(Unique("Switched"), Admin, 0);
+            var record = MakeRecord(Unique("Switched"), _admin, 0);
 
             new ScheduledExpirationHandler().SendExpiryNotifications();
 
-            Assert.Equal(Admin, Assert.Single(AlertsFor(record.Name)).RecipientId);
+            Assert.Equal(_admin, Assert.Single(AlertsFor(record.Name)).RecipientId);
             Assert.Empty(MailsAbout(record.Name, 0));
         }
 
@@ -122,7 +132,7 @@ namespace TrainingManager.Tests
         public void AlertManagersAreTakenFromTheNearestParent()
         {
             var handler = new ScheduledExpirationHandler();
-            Assert.Equal("trexp", Assert.Single(handler.GetAlertManagers(ChildOrganisation)).AlertTypeShortCode);
+            Assert.Equal("trexp", Assert.Single(handler.GetAlertManagers(_childOrganisation)).AlertTypeShortCode);
             Assert.Null(handler.GetAlertManagers(Guid.Empty));
         }
 
@@ -130,22 +140,22 @@ namespace TrainingManager.Tests
         [Fact]
         public void HandleAlertsSendsAlertAndMailAsSwitched()
         {
-            var member = User.GetById(Member);
+            var member = User.GetById(_member);
             var handler = new AlertsHandler();
 
             var both = Unique("Both");
-            handler.HandleAlerts(TopOrganisation, member, both, DateTime.Today, "Alert " + both, "trexp", "Index", "TrainingRecords", Guid.NewGuid());
-            Assert.Equal(Member, Assert.Single(AlertsFor(both)).RecipientId);
+            handler.HandleAlerts(_topOrganisation, member, both, DateTime.Today, "Alert " + both, "trexp", "Index", "TrainingRecords", Guid.NewGuid());
+            Assert.Equal(_member, Assert.Single(AlertsFor(both)).RecipientId);
             Assert.Single(MailsAbout(both, 1));
 
             var callerOff = Unique("CallerOff");
-            handler.HandleAlerts(TopOrganisation, member, callerOff, DateTime.Today, "Alert " + callerOff, "trexp", "Index", "TrainingRecords", Guid.NewGuid(), email: false);
+            handler.HandleAlerts(_topOrganisation, member, callerOff, DateTime.Today, "Alert " + callerOff, "trexp", "Index", "TrainingRecords", Guid.NewGuid(), email: false);
             Assert.Single(AlertsFor(callerOff));
             Assert.Empty(MailsAbout(callerOff, 0));
 
             SetAlertManager(email: true, online: false, toUser: true, toAdmin: false);
             var managerOff = Unique("ManagerOff");
-            handler.HandleAlerts(TopOrganisation, member, managerOff, DateTime.Today, "Alert " + managerOff, "trexp", "Index", "TrainingRecords", Guid.NewGuid());
+            handler.HandleAlerts(_topOrganisation, member, managerOff, DateTime.Today, "Alert " + managerOff, "trexp", "Index", "TrainingRecords", Guid.NewGuid());
             Assert.Empty(AlertsFor(managerOff));
             Assert.Single(MailsAbout(managerOff, 1));
 
@@ -160,7 +170,7 @@ namespace TrainingManager.Tests
         public void ExpirationEmailCopiesTheMembersManagers()
         {
             var name = Unique("Copied");
-            EmailGenerator.SendTrainingRecordExpirationEmail(TopOrganisation, Member, "Morgan", "Member", "member@northfield.example", "Training Manager", "http://127.0.0.1:8080/", name, DateTime.Today);
+            EmailGenerator.SendTrainingRecordExpirationEmail(_topOrganisation, _member, "Morgan", "Member", "member@northfield.example", "Training Manager", "http://127.0.0.1:8080/", name, DateTime.Today);
 
             var mail = Assert.Single(MailsAbout(name, 1));
             Assert.Contains("records@northfield.example", mail);
@@ -177,16 +187,15 @@ namespace TrainingManager.Tests
         public void CopyListFollowsTheUsersRoles(string roles, string managers)
         {
             var manager = new Guid("0c000000-0000-0000-0000-000000000003");
-            var context = new SYNEMEX.Database.DAO.SYNEMEXContext();
-            context.Database.ExecuteSqlCommand("INSERT INTO EmailUserlink (Id, UserId, EmailText, Roles) VALUES (@p0, @p1, 'copies@northfield.example', @p2)", Guid.NewGuid(), manager, roles);
-            context.Database.ExecuteSqlCommand("INSERT INTO tbl_metaDataItems (Id, objectId, metaKey, metaValue) VALUES (@p0, @p1, 'LineManager', @p2)", Guid.NewGuid(), manager, Member);
-            context.Database.ExecuteSqlCommand("INSERT INTO BusinessRoleUsers (BusinessRole, [User]) SELECT Id, @p0 FROM BusinessRoles WHERE Name = 'OrganisationManager'", Member);
+            TestEnvironment.Execute("INSERT INTO EmailUserlink (Id, UserId, EmailText, Roles) VALUES (@p0, @p1, 'copies@northfield.example', @p2)", Guid.NewGuid(), manager, roles);
+            TestEnvironment.Execute("INSERT INTO tbl_metaDataItems (Id, objectId, metaKey, metaValue) VALUES (@p0, @p1, 'LineManager', @p2)", Guid.NewGuid(), manager, _member);
+            TestEnvironment.Execute("INSERT INTO BusinessRoleUsers (BusinessRole, [User]) SELECT Id, @p0 FROM BusinessRoles WHERE Name = 'OrganisationManager'", _member);
 
             var copies = EmailGenerator.GetCcEmailAddresses(manager).ToList();
 
             Assert.Equal("copies@northfield.example", copies[0]);
             Assert.Equal(managers.Split(','), copies.Skip(1).Distinct().OrderBy(address => address));
-            Assert.Empty(EmailGenerator.GetCcEmailAddresses(Admin));
+            Assert.Empty(EmailGenerator.GetCcEmailAddresses(_admin));
         }
     }
 }

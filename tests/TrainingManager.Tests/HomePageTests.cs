@@ -6,25 +6,25 @@ namespace TrainingManager.Tests
     [Collection("Site")]
     public class HomePageTests
     {
-        private readonly SiteFixture site;
+        private readonly SiteFixture _site;
 
         public HomePageTests(SiteFixture site)
         {
-            this.site = site;
+            _site = site;
         }
 
         // Job 1: the training manager home page.
         [Fact]
         public void HomePageRendersForSignedInUserAndSendsAnonymousToSignIn()
         {
-            using (var anonymous = site.NewClient())
+            using (var anonymous = _site.NewClient())
             {
                 var response = anonymous.Get("TrainingManager/Index");
                 Assert.Equal(HttpStatusCode.Found, response.StatusCode);
                 Assert.Contains("/Account/Login", response.Headers.Location.OriginalString);
             }
 
-            using (var client = site.NewClient())
+            using (var client = _site.NewClient())
             {
                 client.SignIn("member");
                 Assert.Contains("Training manager", client.GetString("TrainingManager/Index"));

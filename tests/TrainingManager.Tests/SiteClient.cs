@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
-using System.Text.RegularExpressions;
 
 namespace TrainingManager.Tests
 {
@@ -47,17 +46,6 @@ namespace TrainingManager.Tests
         public HttpResponseMessage PostForm(string path, IEnumerable<KeyValuePair<string, string>> fields)
         {
             return Http.PostAsync(path, new FormUrlEncodedContent(fields)).Result;
-        }
-
-        /// <summary>
-        /// Fetches a page with a form and returns its hidden __RequestVerificationToken; the matching
-        /// cookie stays in <see cref="Cookies"/> for the POST that follows.
-        /// </summary>
-        public string GetRequestVerificationToken(string path)
-        {
-            var match = Regex.Match(GetString(path), "name=\"__RequestVerificationToken\"[^>]*?value=\"([^\"]*)\"");
-            if (!match.Success) throw new InvalidOperationException("No __RequestVerificationToken on " + path);
-            return match.Groups[1].Value;
         }
 
         public void Dispose()

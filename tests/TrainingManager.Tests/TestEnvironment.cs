@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -13,20 +14,20 @@ namespace TrainingManager.Tests
     /// <summary>Readies the in-process parts: configuration, the IoC registration and a fresh database.</summary>
     public static class TestEnvironment
     {
-        private static readonly object Lock = new object();
-        private static bool registered;
-        private static string repoRoot;
+        private static readonly object _lock = new object();
+        private static bool _registered;
+        private static string _repoRoot;
 
         /// <summary>The repository's root folder (the one holding TrainingManager.slnx).</summary>
         public static string RepoRoot
         {
             get
             {
-                if (repoRoot != null) return repoRoot;
+                if (_repoRoot != null) return _repoRoot;
                 var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
                 while (dir != null && !File.Exists(Path.Combine(dir.FullName, "TrainingManager.slnx"))) dir = dir.Parent;
                 if (dir == null) throw new InvalidOperationException("TrainingManager.slnx not found above " + AppDomain.CurrentDomain.BaseDirectory);
-                return repoRoot = dir.FullName;
+                return _repoRoot = dir.FullName;
             }
         }
 
@@ -36,7 +37,7 @@ namespace TrainingManager.Tests
         /// </summary>
         public static string Prepare()
         {
-            lock (Lock)
+            lock (_lock)
             {
                 if (ConfigurationManager.AppSettings["SystemName"] == null)
                     throw new InvalidOperationException("The test configuration (TrainingManager.Tests.dll.config) is not loaded.");
@@ -47,15 +48,34 @@ namespace TrainingManager.Tests
 
                 var file = Path.Combine(Path.GetTempPath(), "trainingmanager-test-" + Guid.NewGuid().ToString("N") + ".db");
                 var appData = Path.Combine(RepoRoot, "src", "App_Data");
-                TrainingManager.Stubs.SqliteDatabase.Create(file, Path.Combine(appData, "schema.sql"), Path.Combine(appData, "seed.sql"));
+                using (var connection = new SQLiteConnection("Data Source=" + file + ";BinaryGUID=False"))
+                using (var command = connection.CreateCommand())
+                {
+                    connection.Open();
+                    command.CommandText = File.ReadAllText(Path.Combine(appData, "schema.sql")) + File.ReadAllText(Path.Combine(appData, "seed.sql"));
+                    command.ExecuteNonQuery();
+                }
                 Environment.SetEnvironmentVariable("TRAININGMANAGER_DB", file);
 
-                if (!registered)
+                if (!_registered)
                 {
                     SYNEMEX.Library.Domain.IoC.RegisterDefaults();
-                    registered = true;
+                    _registered = true;
                 }
                 return file;
+            }
+        }
+
+        /// <summary>Runs SQL on the test database, with the values as @p0, @p1...; returns the rows changed.</summary>
+        public static int Execute(string sql, params object[] values)
+        {
+            using (var connection = TrainingManager.Stubs.SqliteDatabase.Open())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = sql;
+                for (var i = 0; i < values.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, values[i] is Guid ? values[i].ToString() : values[i] ?? DBNull.Value);
+                return command.ExecuteNonQuery();
             }
         }
     }

@@ -56,16 +56,7 @@ namespace TrainingManager.Tests
         public void CourseExpiryIsCappedByTheMaximumExpiry(int years, int? maxValue, string maxUnit, string expected, bool allowOverride)
         {
             var courseId = new Guid("0e000000-0000-0000-0000-000000000001");
-            using (var connection = TrainingManager.Stubs.SqliteDatabase.Open())
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = "UPDATE cour_course SET expiryValue = @years, MaxExpiryValue = @maxValue, MaxExpiryUnit = @maxUnit WHERE courseId = @id";
-                command.Parameters.AddWithValue("@years", years);
-                command.Parameters.AddWithValue("@maxValue", (object)maxValue ?? DBNull.Value);
-                command.Parameters.AddWithValue("@maxUnit", (object)maxUnit ?? DBNull.Value);
-                command.Parameters.AddWithValue("@id", courseId.ToString());
-                Assert.Equal(1, command.ExecuteNonQuery());
-            }
+            Assert.Equal(1, TestEnvironment.Execute("UPDATE cour_course SET expiryValue = @p0, MaxExpiryValue = @p1, MaxExpiryUnit = @p2 WHERE courseId = @p3", years, maxValue, maxUnit, courseId));
 
             var course = (CourseFind)new BaseController().GetTrainingCourseViaAjax(courseId, "01/01/2020").Data;
             Assert.True(course.Result);

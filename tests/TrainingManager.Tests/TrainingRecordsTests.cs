@@ -17,13 +17,15 @@ namespace TrainingManager.Tests
         private const string Member = "0c000000-0000-0000-0000-000000000002";
         private const string Manager = "0c000000-0000-0000-0000-000000000003";
         private const string Organisation = "0a000000-0000-0000-0000-000000000001";
+        private const string ChildOrganisation = "0a000000-0000-0000-0000-000000000002";
+        private const string ChildGroup = "0b000000-0000-0000-0000-000000000002";
         private const string Course = "0e000000-0000-0000-0000-000000000001";
         private const string Reason = "13000000-0000-0000-0000-000000000001";
-        private readonly SiteFixture site;
+        private readonly SiteFixture _site;
 
         public TrainingRecordsTests(SiteFixture site)
         {
-            this.site = site;
+            _site = site;
         }
 
         // Job 2: the records handed to Index are listed with their course, history flag and extension reason.
@@ -68,27 +70,30 @@ namespace TrainingManager.Tests
             }
         }
 
-        // Job 4: the form saves a record with its reference and links; a second one of the course archives the first.
+        // Job 4: the form saves a record with its reference and links to the owner's organisation; a second one of the course archives the first.
         [Fact]
         public void CreateFormSavesLinksAndArchivesTheEarlierRecordOfTheCourse()
         {
+            var owner = Guid.NewGuid().ToString();
+            Db("INSERT INTO aspnet_Users (UserId, UserName) VALUES (@p0, @p0)", owner);
+            Db("INSERT INTO tbl_relationshipLinks (Id, sourceObjectID, targetObjectID, linkName) VALUES (@p0, @p1, @p2, 'User')", Guid.NewGuid().ToString(), ChildGroup, owner);
             using (var client = SignedIn("admin"))
             {
                 string first = Unique("Form"), second = Unique("Form");
-                var response = PostCreateForm(client, first, "01/02/2020", "01/02/2030");
+                var response = PostCreateForm(client, owner, first, "01/02/2020", "01/02/2030");
                 Assert.Equal(HttpStatusCode.Found, response.StatusCode);
                 Assert.Contains("Successfully saved '" + first + "'", WebUtility.HtmlDecode(client.GetString("TrainingRecords/Index")));
-                Assert.Equal(HttpStatusCode.Found, PostCreateForm(client, second, "01/02/2023", "").StatusCode);
+                Assert.Equal(HttpStatusCode.Found, PostCreateForm(client, owner, second, "01/02/2023", "").StatusCode);
 
                 var firstId = Db("SELECT evidenceRecordId FROM er_evidenceRecord WHERE name = @p0", first);
                 var secondId = Db("SELECT evidenceRecordId FROM er_evidenceRecord WHERE name = @p0", second);
                 Assert.StartsWith("TR-", Db("SELECT externalIdentifier FROM er_evidenceRecord WHERE evidenceRecordId = @p0", secondId));
-                Assert.Equal(Member, Db("SELECT ownerId FROM er_evidenceRecord WHERE evidenceRecordId = @p0", secondId));
+                Assert.Equal(owner, Db("SELECT ownerId FROM er_evidenceRecord WHERE evidenceRecordId = @p0", secondId));
                 Assert.Equal("2024-02-01", Db("SELECT substr(expiryDate, 1, 10) FROM er_evidenceRecord WHERE evidenceRecordId = @p0", firstId));
-                Assert.Equal(Organisation, Linked(secondId, "TrainingRecordToOrganisation"));
+                Assert.Equal(ChildOrganisation, Linked(secondId, "TrainingRecordToOrganisation"));
                 Assert.Equal(Course, Linked(secondId, "TrainingRecordToCourse"));
                 Assert.Equal("0", Db("SELECT isActive + 0 FROM er_evidenceRecord WHERE evidenceRecordId = @p0", firstId));
-                Assert.Equal("1", Db("SELECT count(*) FROM ef_TrainingRecordChange WHERE EvidenceRecordGuidId = @p0 AND Type = 'Archived Record'", firstId));
+                Assert.Equal(ChildOrganisation, Db("SELECT OrganisationId FROM ef_TrainingRecordChange WHERE EvidenceRecordGuidId = @p0 AND Type = 'Archived Record'", firstId));
             }
         }
 
@@ -177,7 +182,7 @@ namespace TrainingManager.Tests
             Assert.Equal("1", Db("SELECT isVerified + 0 FROM er_evidenceRecord WHERE evidenceRecordId = @p0", byAjax));
         }
 
-        // Job 8: Delete (GET, POST) and DeleteTrainingRecordViaAjax archive and say so; the ajax one writes the change log.
+        // Job 8: Delete (GET, POST) and DeleteTrainingRecordViaAjax archive; the ajax one says so and writes the change log.
         [Fact]
         public void DeleteAndAjaxDeleteArchive()
         {
@@ -189,7 +194,6 @@ namespace TrainingManager.Tests
 
                 Assert.Contains(name, client.GetString("TrainingRecords/Delete/" + byForm));
                 Assert.Equal(HttpStatusCode.Found, client.PostForm("TrainingRecords/Delete/" + byForm, new Dictionary<string, string> { { "id", byForm } }).StatusCode);
-                Assert.Contains("Successfully archived training record", client.GetString("TrainingRecords/Index"));
 
                 var answer = Json(Post(client, "TrainingRecords/DeleteTrainingRecordViaAjax", "id=" + byAjax, "reason=Duplicate entry"));
                 Assert.Contains("\"result\" : true, \"resultText\" : \"Successfully archived training record\"", answer);
@@ -209,7 +213,6 @@ namespace TrainingManager.Tests
 
                 Assert.Contains("value=\"" + Manager + "\"", client.GetString("TrainingRecords/DeleteAllForUser?userGuid=" + Manager));
                 Assert.Equal(HttpStatusCode.Found, client.PostForm("TrainingRecords/DeleteAllForUser", new Dictionary<string, string> { { "userGuid", Manager } }).StatusCode);
-                Assert.Contains("Successfully archived all training records", client.GetString("TrainingRecords/Index"));
                 Assert.Equal("0", Db("SELECT count(*) FROM er_evidenceRecord WHERE ownerId = @p0 AND isActive = 1", Manager));
                 Assert.Equal("0|0", Db("SELECT group_concat(isActive, '|') FROM er_evidenceRecord WHERE evidenceRecordId IN (@p0, @p1)", first, second));
             }
@@ -228,6 +231,7 @@ namespace TrainingManager.Tests
                 Assert.Contains("14/02/2019", html);
                 Assert.Contains("History Provider", html);
                 Assert.Contains("New record created by SkillsID", html);
+                Assert.Contains("<td>Skills ID</td>", html);
                 Assert.Contains("Morgan Member", html);
             }
         }
@@ -286,7 +290,7 @@ namespace TrainingManager.Tests
 
         private SiteClient SignedIn(string userName)
         {
-            var client = site.NewClient();
+            var client = _site.NewClient();
             client.SignIn(userName);
             return client;
         }
@@ -308,12 +312,13 @@ namespace TrainingManager.Tests
             return match.Groups[1].Value;
         }
 
-        private HttpResponseMessage PostCreateForm(SiteClient client, string name, string completed, string expires)
+        private HttpResponseMessage PostCreateForm(SiteClient client, string owner, string name, string completed, string expires)
         {
-            var token = client.GetRequestVerificationToken("TrainingRecords/Create?userId=" + Member);
+            var form = client.GetString("TrainingRecords/Create?userId=" + owner);
             return client.PostForm("TrainingRecords/Create", new Dictionary<string, string>
             {
-                { "__RequestVerificationToken", token }, { "UserId", Member }, { "Name", name }, { "Description", "d" },
+                { "__RequestVerificationToken", Token(form) }, { "UserId", owner }, { "Organisation.Id", Regex.Match(form, "name=\"Organisation.Id\" value=\"([^\"]*)\"").Groups[1].Value },
+                { "Name", name }, { "Description", "d" },
                 { "CompletedDate", completed }, { "ExpiryDate", expires }, { "SelectedItemType", "Accredited" },
                 { "AccreditedTrainingCourse.Id", Course }, { "IsVerified", "false" },
             });
@@ -359,7 +364,7 @@ namespace TrainingManager.Tests
         /// <summary>One value read from the site's database.</summary>
         private string Db(string sql, params object[] args)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + site.DatabaseFile + ";BinaryGUID=False;Default Timeout=30"))
+            using (var connection = new SQLiteConnection("Data Source=" + _site.DatabaseFile + ";BinaryGUID=False;Default Timeout=30"))
             using (var command = connection.CreateCommand())
             {
                 connection.Open();

@@ -394,7 +394,6 @@ namespace TrainingManager.Controllers.TrainingManager
                 var evidenceRecord = EvidenceRecord.GetById(id);
                
                 DeleteTrainingRecord(evidenceRecord, true);
-                TempData["DeleteSuccessTrainingRecord"] = String.Format(NotificationSuccessMessage, NotificationDeletedText, "training record");
 
                 return RedirectToAction("Index");
             }
@@ -416,7 +415,6 @@ namespace TrainingManager.Controllers.TrainingManager
             try
             {
                 TrainingRecordsProvider.DeleteAllTrainingRecordsForUser(userGuid);
-                TempData["DeleteSuccessTrainingRecord"] = String.Format(NotificationSuccessMessage, NotificationDeletedText, "all training records");
             }
             catch (Exception)
             {
@@ -532,7 +530,7 @@ LEFT OUTER JOIN [dbo].[ef_TrainingRecordChange] as tr on ev.[evidenceRecordId] =
                     history.DateComplete = Convert.ToDateTime(reader["completedDate"].ToString());
                     history.ExpiryDate = !reader.IsDBNull(8) ? Convert.ToDateTime(reader["expiryDate"].ToString()) : (DateTime?)null;
                     history.TrainingProvider = reader["Source"].ToString() ;
-                    history.Application = reader["CreatedBy"].ToString();
+                    history.Application = reader[17].ToString();
                     
 
                     Guid? userId = !reader.IsDBNull(16) ? new Guid(reader["CreatedBy"].ToString()) : (Guid?)null;
