@@ -79,6 +79,11 @@ namespace TrainingManager.Api
           throw new InstanceNotFoundException(
             "No user found with given userid");
 
+        if (!user.Id.Equals(CurrentUser.Id) &&
+            !User.IsInRole("BR_EmployerAdmin") && !User.IsInRole("BR_SystemAdmin"))
+          throw new UnauthorizedAccessException(
+            "Not permitted to create training records for this user");
+
         if (string.IsNullOrEmpty(model.Name) ||
             string.IsNullOrEmpty(model.Description) ||
             string.IsNullOrEmpty(model.DateCompleted))
@@ -170,7 +175,7 @@ namespace TrainingManager.Api
           FillViewModel(trainingRecordModel, userId, user, course),
           SetReference(trainingRecordModel),
           SetDateValues(trainingRecordModel, expiryDate.ToString(),
-            dateCompleted.ToString(CultureInfo.InvariantCulture),
+            dateCompleted.ToString(CultureInfo.CurrentCulture),
             null, course),
           SetOrganisation(trainingRecordModel, user)
         };
@@ -288,12 +293,12 @@ namespace TrainingManager.Api
         if (viewModel.AccreditedTrainingCourse != null &&
             viewModel.AccreditedTrainingCourse.Id.HasValue)
         {
-          var context = new SYNEMEXContext();
+          using var context = new SYNEMEXContext();
           var dummyCourse = context.Courses.FirstOrDefault(
             a => a.CourseId == viewModel.AccreditedTrainingCourse.Id.Value);
 
           //load mandatory data
-          if (dummyCourse.MaxExpiryUnit != null &&
+          if (dummyCourse != null && dummyCourse.MaxExpiryUnit != null &&
               dummyCourse.MaxExpiryValue != null)
           {
             var maxExpiryDate =
@@ -374,13 +379,15 @@ namespace TrainingManager.Api
     {
       try
       {
-        DateTime.TryParse(dateCompleted, out var compDate);
+        if (!DateTime.TryParse(dateCompleted, out var compDate))
+          throw new FormatException("Please enter a valid completed date");
         model.CompletedDate = compDate;
 
         //if they have submitted a dateExpiry then it must be an override
         if (!string.IsNullOrEmpty(dateExpiryOverride))
         {
-          DateTime.TryParse(dateExpiryOverride, out var expDate);
+          if (!DateTime.TryParse(dateExpiryOverride, out var expDate))
+            throw new FormatException("Please enter a valid override expiry date");
           model.OverrideExpiryDate = expDate;
           model.ExpiryDateOverride = true;
         }
@@ -469,7 +476,7 @@ namespace TrainingManager.Api
 
     public async Task<Organisation> GetLeadOrganisationForUser(User user)
     {
-      var organisation = new Organisation();
+      Organisation organisation = null;
 
       var organisationLink = RelationshipLink
         .GetByTargetObjectAndLinkName(user,
@@ -495,7 +502,7 @@ namespace TrainingManager.Api
 
         if (course == null) return null;
 
-        var context = new SYNEMEXContext();
+        using var context = new SYNEMEXContext();
         var courseData =
           context.Courses.FirstOrDefault(a => a.CourseId == courseId);
 

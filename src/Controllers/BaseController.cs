@@ -194,6 +194,9 @@ namespace TrainingManager.Controllers
         #region Training Records Models
 
         public EvidenceRecord SaveTrainingRecord(TrainingRecordViewModel viewModel, string method = "") {
+            if (!viewModel.OwnerId.Equals(viewModel.CreatedByUserId) && !viewModel.UserCanVerifyTrainingRecords) {
+                throw new UnauthorizedAccessException("You may not save training records for this user");
+            }
             var referenceId = TrainingRecordsProvider.GenerateReferenceId();
             viewModel = SetViewModelReferenceId(viewModel, referenceId);
             var evidenceRecord = SetEvidenceDataFromViewModel(viewModel);
@@ -241,7 +244,7 @@ namespace TrainingManager.Controllers
 
             if (records.Count > 0)
             {
-                var context = new SYNEMEXContext();
+                using var context = new SYNEMEXContext();
                 var user = createdByUserId;
                 try
                 {
@@ -261,7 +264,7 @@ namespace TrainingManager.Controllers
                         {
                             CreatedOn = DateTime.UtcNow,
                             DevelopmentKey = "",
-                            OrganisationId = organisation.Id,
+                            OrganisationId = organisation?.Id,
                             EvidenceRecordGuidId = evidenceRecord.Id.Value,
                             Type = "Archived Record",
                             UserId = evidence.OwnerId,
@@ -578,9 +581,9 @@ namespace TrainingManager.Controllers
                     {
                         if (viewModel.AccreditedTrainingCourse.Id != null)
                         {
-                            var context = new SYNEMEXContext();
+                            using var context = new SYNEMEXContext();
                             var courseMeta = context.Courses.FirstOrDefault(a => a.CourseId == viewModel.AccreditedTrainingCourse.Id.Value);
-                            if(courseMeta.MaxExpiryUnit != null && courseMeta.MaxExpiryValue != null)
+                            if(courseMeta != null && courseMeta.MaxExpiryUnit != null && courseMeta.MaxExpiryValue != null)
                             {
                                 var maxExpiry = TrainingRecordsProvider.CalculateExpiryDate(viewModel.CompletedDate, courseMeta.MaxExpiryUnit, courseMeta.MaxExpiryValue);
                                 if (expiryDate > maxExpiry)
@@ -651,7 +654,7 @@ namespace TrainingManager.Controllers
                     {
                         if (viewModel.AccreditedTrainingCourse.Id != null)
                         {
-                            var context = new SYNEMEXContext();
+                            using var context = new SYNEMEXContext();
                             var courseMeta = context.Courses.FirstOrDefault(a => a.CourseId == viewModel.AccreditedTrainingCourse.Id.Value);
                             if (courseMeta.MaxExpiryUnit != null && courseMeta.MaxExpiryValue != null)
                             {
@@ -730,7 +733,7 @@ namespace TrainingManager.Controllers
                     };
                     if(evidence.ExtensionReason != null)
                     {
-                        var context = new SYNEMEXContext();
+                        using var context = new SYNEMEXContext();
                         var reason = context.ExtensionRule.FirstOrDefault(a => a.Id == evidence.ExtensionReason.Value);
                         if(reason != null)
                         {
@@ -764,7 +767,7 @@ namespace TrainingManager.Controllers
             if (course != null)
             {
                 TrainingCourseViewModel viewModel = new TrainingCourseViewModel();
-                var context = new SYNEMEXContext();
+                using var context = new SYNEMEXContext();
                 var courseObj = context.Courses.FirstOrDefault(a => a.CourseId == course.Id);
                 viewModel.Id = course.Id;
                 viewModel.Name = course.Title;
@@ -941,7 +944,7 @@ namespace TrainingManager.Controllers
             }
             var usersOrg = GetUsersOrganisation(recordUser);
             if (TopLevelOrg == null) {
-                TopLevelOrg = usersOrg.GetTopLevelParent<Organisation>();
+                TopLevelOrg = usersOrg?.GetTopLevelParent<Organisation>();
             }
             if (usersOrg == null || TopLevelOrg == null) {
                 return null;
@@ -1116,7 +1119,7 @@ order by c.title {3}
         public bool GetAllowValidityPeriods(Organisation organisation)
         {
             var allowed = false;
-            var context = new SYNEMEXContext();
+            using var context = new SYNEMEXContext();
             var metaDataItem = context.ObjectMetaData.FirstOrDefault(a => a.Name == "ValidityPeriod" && a.ObjectId == organisation.Id);
             if(metaDataItem != null)
             {
@@ -1454,7 +1457,7 @@ order by c.title {3}
                                                         : Convert.ToInt32(reader["expiryValue"].ToString());
                 evidenceCourseRecord.ExpiryUnit = reader.IsDBNull(4) ? "" : reader["expiryUnit"].ToString();
                 evidenceCourseRecord.Status = reader.IsDBNull(6) ? "" : reader["status"].ToString();
-                evidenceCourseRecord.ApipUpdate = !reader.IsDBNull(5) && Convert.ToBoolean(reader["ExpiryLimit"].ToString());
+                evidenceCourseRecord.ExpiryLimit = !reader.IsDBNull(5) && Convert.ToBoolean(reader["ExpiryLimit"].ToString());
                 evidenceCourseRecord.CompletedDate = Convert.ToDateTime(reader["CompletedDate"].ToString());
                 evidenceCourseRecord.ExpiryDate = !reader.IsDBNull(8) ? (DateTime?)Convert.ToDateTime(reader["ExpiryDate"].ToString()) : null;
                 models.Add(evidenceCourseRecord);
@@ -1492,7 +1495,7 @@ order by c.title {3}
             EvidenceRecord evidence = null;
             var loggedInUser = GetCurrentLoggedInUser();
             var returnHtml = @"{";
-            var resultText = string.Empty;
+            var resultText = "false";
             if (userId == null || userId == Guid.Empty)
             {
                 if (String.IsNullOrEmpty(username)){
@@ -1540,6 +1543,10 @@ order by c.title {3}
                 if (!String.IsNullOrEmpty(dateExpires))
                 {
                     errorModels.Add("ExpiryDate", dateExpires);
+                }
+                if (!String.IsNullOrEmpty(overrideExpiryDate))
+                {
+                    errorModels.Add("OverrideExpiryDate", overrideExpiryDate);
                 }
                 DateTime completedDate;
                 if (DateTime.TryParse(dateCompleted, out completedDate))
@@ -1634,7 +1641,7 @@ order by c.title {3}
                 }
             }
             DateTime? max = null;
-            var context = new SYNEMEXContext();
+            using var context = new SYNEMEXContext();
             var course = context.Courses.FirstOrDefault(a => a.CourseId == courseId);
             if (course != null && course.MaxExpiryUnit != null)
             {
@@ -1765,6 +1772,9 @@ order by c.title {3}
             if (!id.Equals(Guid.Empty)) {
                 var evidence = EvidenceRecord.GetById(id);
                 try {
+                    if (!GetCurrentLoggedInUser().Id.Equals(evidence.OwnerId) && !User.IsInRole("BR_EmployerAdmin")) {
+                        throw new UnauthorizedAccessException("You may not archive this training record");
+                    }
                     TrainingRecordsProvider.DeleteTrainingRecord(evidence, true);
                     if (string.IsNullOrEmpty(reason))
                     {
@@ -1772,7 +1782,7 @@ order by c.title {3}
                     }
                     var course = GetAssociatedTrainingCourse(evidence);
                     #region Change log
-                    var context = new SYNEMEXContext();
+                    using var context = new SYNEMEXContext();
                     var change = new SYNEMEX.Database.DAO.Components.ActivityLog.Models.TrainingRecordChange
                     {
                         CreatedOn = DateTime.UtcNow,
@@ -1918,7 +1928,7 @@ order by c.title {3}
         }
 
         public JsonResult GetTrainingCourseViaAjax(Guid courseId, string dateCompleted = "", string reason = "") {
-            var context = new SYNEMEXContext();
+            using var context = new SYNEMEXContext();
             var returnHtml = new JsonResult {
                 JsonRequestBehavior = JsonRequestBehavior.AllowGet,
                 ContentType = "application/json"
@@ -2283,6 +2293,7 @@ order by c.title {3}
             public Guid EvidenceRecordId { get; set; }
             public Guid CourseId { get; set; }
             public bool ApipUpdate { get; set; }
+            public bool ExpiryLimit { get; set; }
             public int? ExpiryValue { get; set; }
             public string ExpiryUnit { get; set; }
             public string Status { get; set; }

@@ -10,12 +10,11 @@ namespace TrainingManager.ViewModels
     public class AdminSettingsViewModel : AdminSettingsIdentifiable
     {
         /// <summary>
-        /// The range allows 0 to 52 weeks. The regex and length checks apply to the value's text
-        /// form, at most two digits.
+        /// The range allows 0 to 52 weeks, so at most two digits. The regex check applies to the
+        /// value's text form.
         /// </summary>
         [System.ComponentModel.DataAnnotations.RegularExpression(@"^([0-9]*)$", ErrorMessage = "* Please only enter numbers")]
         [System.ComponentModel.DataAnnotations.Range(0, 52, ErrorMessage = "The expiry warning cannot be longer than 52 weeks")]
-        [System.ComponentModel.DataAnnotations.StringLength(2, ErrorMessage = "* Please enter no more than {1} characters")]
         public int ExpiryWarningWeekThreshold { get { return base.GetWeeksExpiry(); } set { /*Save not done thought View*/ } }
     }
 }

@@ -88,6 +88,14 @@ namespace TrainingManager.Tests
         }
 
         [Fact]
+        public void AdminSettingsValidateTheWeekThreshold()
+        {
+            var settings = new AdminSettingsViewModel();
+            Assert.True(System.ComponentModel.DataAnnotations.Validator.TryValidateObject(settings, new System.ComponentModel.DataAnnotations.ValidationContext(settings),
+                new List<System.ComponentModel.DataAnnotations.ValidationResult>(), true));
+        }
+
+        [Fact]
         public void MapErrorToMemberKeepsTheFirstErrorOfEachMemberAndSkipsErrorsWithoutOne()
         {
             var result = new ValidationResultObject

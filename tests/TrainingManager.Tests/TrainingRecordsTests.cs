@@ -126,6 +126,12 @@ namespace TrainingManager.Tests
                     "dateCompleted=01/03/2024", "dateExpires=2024-31-31", "itemType=Other", "username=member", "verify=false"));
                 Assert.Contains("{\"ElementId\" : \"Name\", \"Message\" : \"* Please enter a name for this training record\"}", errors);
                 Assert.Contains("{\"ElementId\" : \"ExpiryDate\", \"Message\" : \"* Please enter a valid date in the format dd/mm/yyyy\"}", errors);
+                Assert.Contains("\"ElementId\" : \"OverrideExpiryDate\"", Json(Post(client, "TrainingRecords/AddTrainingRecordViaAjax", "name=n", "description=d",
+                    "dateCompleted=01/03/2024", "overrideExpiryDate=soon", "itemType=Other", "username=member", "verify=false")));
+                Assert.Equal("{\"result\" : false}", Json(Post(client, "TrainingRecords/AddTrainingRecordViaAjax", "name=n", "verify=false")));
+                Assert.Contains("\"result\" : false", Json(Post(client, "TrainingRecords/AddTrainingRecordViaAjax", "name=" + Unique("Not mine"), "description=d",
+                    "dateCompleted=01/03/2024", "itemType=Other", "userId=" + Manager, "verify=true")));
+                Assert.Equal("0", Db("SELECT count(*) FROM er_evidenceRecord WHERE ownerId = @p0 AND name LIKE 'Not mine%'", Manager));
 
                 var id = AddRecord(client, Member, Unique("Edit ajax"), "01/03/2024", "01/03/2026", "");
                 var renamed = Unique("Edited ajax");
@@ -156,6 +162,16 @@ namespace TrainingManager.Tests
                 });
                 Assert.Equal(HttpStatusCode.Found, response.StatusCode);
                 Assert.Equal(name + "|2025-10-01|" + Reason, Db("SELECT name || '|' || substr(expiryDate, 1, 10) || '|' || ExtensionReason FROM er_evidenceRecord WHERE evidenceRecordId = @p0", id));
+            }
+            using (var member = SignedIn("member"))
+            {
+                var page = Body(member.PostForm("TrainingRecords/Edit", new Dictionary<string, string>
+                {
+                    { "__RequestVerificationToken", Token(member.GetString("TrainingRecords/Create")) }, { "Id", Guid.NewGuid().ToString() },
+                    { "OwnerId", Manager }, { "Name", Unique("Not mine") }, { "CompletedDate", "01/04/2022" }, { "Verify", "false" },
+                }));
+                Assert.Contains("You may not save training records for this user", page);
+                Assert.Contains("value=\"" + Manager + "\"", page);
             }
         }
 
@@ -189,11 +205,18 @@ namespace TrainingManager.Tests
             using (var client = SignedIn("admin"))
             {
                 var name = Unique("Archive form");
-                var byForm = AddRecord(client, Member, name, "01/06/2024", "", "");
-                var byAjax = AddRecord(client, Member, Unique("Archive ajax"), "01/06/2024", "", "");
+                var byForm = AddRecord(client, Manager, name, "01/06/2024", "", "");
+                var byAjax = AddRecord(client, Manager, Unique("Archive ajax"), "01/06/2024", "", "");
 
-                Assert.Contains(name, client.GetString("TrainingRecords/Delete/" + byForm));
-                Assert.Equal(HttpStatusCode.Found, client.PostForm("TrainingRecords/Delete/" + byForm, new Dictionary<string, string> { { "id", byForm } }).StatusCode);
+                var page = client.GetString("TrainingRecords/Delete/" + byForm);
+                Assert.Contains(name, page);
+                using (var member = SignedIn("member"))
+                {
+                    member.PostForm("TrainingRecords/Delete/" + byForm, new Dictionary<string, string> { { "__RequestVerificationToken", Token(member.GetString("TrainingRecords/Delete/" + byForm)) }, { "id", byForm } });
+                    Assert.Contains("\"result\" : false", Json(Post(member, "TrainingRecords/DeleteTrainingRecordViaAjax", "id=" + byAjax)));
+                }
+                Assert.Equal("1|1", Db("SELECT group_concat(isActive, '|') FROM er_evidenceRecord WHERE evidenceRecordId IN (@p0, @p1)", byForm, byAjax));
+                Assert.Equal(HttpStatusCode.Found, client.PostForm("TrainingRecords/Delete/" + byForm, new Dictionary<string, string> { { "__RequestVerificationToken", Token(page) }, { "id", byForm } }).StatusCode);
 
                 var answer = Json(Post(client, "TrainingRecords/DeleteTrainingRecordViaAjax", "id=" + byAjax, "reason=Duplicate entry"));
                 Assert.Contains("\"result\" : true, \"resultText\" : \"Successfully archived training record\"", answer);
@@ -211,8 +234,14 @@ namespace TrainingManager.Tests
                 var first = AddRecord(client, Manager, Unique("All one"), "01/07/2024", "", "");
                 var second = AddRecord(client, Manager, "x", "01/07/2024", "", Course);
 
-                Assert.Contains("value=\"" + Manager + "\"", client.GetString("TrainingRecords/DeleteAllForUser?userGuid=" + Manager));
-                Assert.Equal(HttpStatusCode.Found, client.PostForm("TrainingRecords/DeleteAllForUser", new Dictionary<string, string> { { "userGuid", Manager } }).StatusCode);
+                var page = client.GetString("TrainingRecords/DeleteAllForUser?userGuid=" + Manager);
+                Assert.Contains("value=\"" + Manager + "\"", page);
+                using (var member = SignedIn("member"))
+                {
+                    member.PostForm("TrainingRecords/DeleteAllForUser", new Dictionary<string, string> { { "__RequestVerificationToken", Token(member.GetString("TrainingRecords/DeleteAllForUser?userGuid=" + Manager)) }, { "userGuid", Manager } });
+                }
+                Assert.Equal("2", Db("SELECT count(*) FROM er_evidenceRecord WHERE evidenceRecordId IN (@p0, @p1) AND isActive = 1", first, second));
+                Assert.Equal(HttpStatusCode.Found, client.PostForm("TrainingRecords/DeleteAllForUser", new Dictionary<string, string> { { "__RequestVerificationToken", Token(page) }, { "userGuid", Manager } }).StatusCode);
                 Assert.Equal("0", Db("SELECT count(*) FROM er_evidenceRecord WHERE ownerId = @p0 AND isActive = 1", Manager));
                 Assert.Equal("0|0", Db("SELECT group_concat(isActive, '|') FROM er_evidenceRecord WHERE evidenceRecordId IN (@p0, @p1)", first, second));
             }
@@ -250,6 +279,7 @@ namespace TrainingManager.Tests
                 var courses = client.GetString("TrainingRecords/GetTrainingCoursesAjax?userId=" + Member + "&isIndividualContractor=false");
                 Assert.Matches("\"Internal\":\\[[^\\]]*\\{\"Id\":\"" + Course + "\",\"Name\":\"First Aid at Work\"\\}", courses);
                 Assert.Contains("User is null", client.GetString("TrainingRecords/GetTrainingCoursesAjax?userId=" + Guid.NewGuid() + "&isIndividualContractor=false"));
+                Assert.Contains("\"Result\":false", client.GetString("TrainingRecords/GetTrainingCoursesAjax?userId=" + NewUserWithoutOrganisation() + "&isIndividualContractor=false"));
             }
         }
 
@@ -274,6 +304,25 @@ namespace TrainingManager.Tests
 
                 Assert.Contains("must contain either the users userid or username", ApiPost(client, "{\"Name\":\"n\",\"Description\":\"d\",\"DateCompleted\":\"01/08/2024\"}"));
                 Assert.Contains("No user found with given username", ApiPost(client, "{\"Name\":\"n\",\"Description\":\"d\",\"DateCompleted\":\"01/08/2024\",\"Username\":\"nobody\"}"));
+                Assert.Contains("Please enter a valid completed date", ApiPost(client, "{\"Name\":\"n\",\"Description\":\"d\",\"DateCompleted\":\"08/31/2024\",\"Username\":\"member\"}"));
+                Assert.Contains("Please enter a valid override expiry date", ApiPost(client, "{\"Name\":\"n\",\"Description\":\"d\",\"DateCompleted\":\"01/08/2024\",\"OverrideExpiryDate\":\"soon\",\"Username\":\"member\"}"));
+            }
+            using (var member = SignedIn("member"))
+            {
+                Assert.Contains("Not permitted to create training records for this user", ApiPost(member, "{\"Name\":\"n\",\"Description\":\"d\",\"DateCompleted\":\"01/08/2024\",\"Username\":\"manager\",\"Verified\":true}"));
+            }
+        }
+
+        // Job 5: an owner without an organisation saves a second record of a course, which archives the first.
+        [Fact]
+        public void AjaxSavesCourseRecordsOfAnOwnerWithoutOrganisation()
+        {
+            var owner = NewUserWithoutOrganisation();
+            using (var client = SignedIn(owner))
+            {
+                var first = AddRecord(client, owner, "x", "01/02/2020", "", Course);
+                AddRecord(client, owner, "x", "01/02/2023", "", Course);
+                Assert.Equal("0|", Db("SELECT isActive || '|' || ifnull(OrganisationId, '') FROM er_evidenceRecord JOIN ef_TrainingRecordChange ON EvidenceRecordGuidId = evidenceRecordId WHERE evidenceRecordId = @p0", first));
             }
         }
 
@@ -293,6 +342,13 @@ namespace TrainingManager.Tests
             var client = _site.NewClient();
             client.SignIn(userName);
             return client;
+        }
+
+        private string NewUserWithoutOrganisation()
+        {
+            var id = Guid.NewGuid().ToString();
+            Db("INSERT INTO aspnet_Users (UserId, UserName) VALUES (@p0, @p0)", id);
+            return id;
         }
 
         private static string Unique(string prefix)

@@ -49,7 +49,7 @@ namespace TrainingManager.Controllers.TrainingManager
             ViewBag.AllowEditing = allowEditing;
             ViewBag.SystemUrl = SystemUrl;
 
-            var db = new SYNEMEXContext();
+            using var db = new SYNEMEXContext();
             var userRecordHistory = new List<TrainingRecordChange>();
             var updatedViewModel = new TrainingRecordsResultsViewModel();
             var listOftraniningRecordViewModels = new List<TrainingRecordViewModel>();
@@ -103,7 +103,7 @@ namespace TrainingManager.Controllers.TrainingManager
                         }
                     }
                 }
-                var trainingRecordViewModel1 = listOftraniningRecordViewModels.FirstOrDefault();
+                var trainingRecordViewModel1 = updatedViewModel.TrainingRecordViewModels?.FirstOrDefault();
 
 
                 if (trainingRecordViewModel1 != null)
@@ -125,9 +125,9 @@ namespace TrainingManager.Controllers.TrainingManager
 
         public ActionResult Details(Guid id, string layoutString = "", bool isUnverifiedRecord = false, bool isAlreadyExpired = false, string selectedType = "")
         {
-            var db = new SYNEMEXContext();
+            using var db = new SYNEMEXContext();
 
-            var user = SYNEMEX.PDL.Users.Domain.User.GetById(id);
+            var user = SYNEMEX.PDL.Users.Domain.User.GetById(EvidenceRecord.GetById(id)?.OwnerId ?? Guid.Empty);
             base.SetTopLevelOrg(user);
             ViewBag.UnverifiedRecord = isUnverifiedRecord;
             ViewBag.AlreadyExpired = isAlreadyExpired;
@@ -305,7 +305,7 @@ namespace TrainingManager.Controllers.TrainingManager
             ViewBag.Verify = verify;
             ViewBag.RecordId = trainingRecordId;
 
-            var user = SYNEMEX.PDL.Users.Domain.User.GetById(id);
+            var user = SYNEMEX.PDL.Users.Domain.User.GetById(EvidenceRecord.GetById(id)?.OwnerId ?? Guid.Empty);
             if (user != null)
             {
                 ViewBag.UserName = user.UserName;
@@ -322,7 +322,7 @@ namespace TrainingManager.Controllers.TrainingManager
                     viewModel.SelectedCourseId = viewModel.AccreditedTrainingCourse.Id.Value;
 
                     // setup extension reasons
-                    var db = new SYNEMEXContext();
+                    using var db = new SYNEMEXContext();
                     var extensionReasons = db.ExtensionRule.HideDeleted().Where(a => a.CourseId == viewModel.AccreditedTrainingCourse.Id)
                         .OrderBy(a => a.Reason).ToList();
                     var selectList = extensionReasons.Select(a => new SelectListItem
@@ -361,9 +361,10 @@ namespace TrainingManager.Controllers.TrainingManager
 
                 return RedirectToAction("Index");
             }
-            catch
+            catch (Exception ex)
             {
-                return View();
+                ModelState.AddModelError("", ex.Message);
+                return View(viewModel);
             }
         }
 
@@ -387,18 +388,22 @@ namespace TrainingManager.Controllers.TrainingManager
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(Guid id, FormCollection collection)
         {
             try
             {
                 var evidenceRecord = EvidenceRecord.GetById(id);
-               
+                if (evidenceRecord != null && !CurrentUser.Id.Equals(evidenceRecord.OwnerId) && !User.IsInRole("BR_EmployerAdmin"))
+                    return Redirect("~/");
+
                 DeleteTrainingRecord(evidenceRecord, true);
 
                 return RedirectToAction("Index");
             }
-            catch
+            catch (Exception ex)
             {
+                ModelState.AddModelError("", ex.Message);
                 return View();
             }
         }
@@ -410,14 +415,20 @@ namespace TrainingManager.Controllers.TrainingManager
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteAllForUser(Guid userGuid, FormCollection formCollection)
         {
+            if (!CurrentUser.Id.Equals(userGuid) && !User.IsInRole("BR_EmployerAdmin"))
+                return Redirect("~/");
             try
             {
                 TrainingRecordsProvider.DeleteAllTrainingRecordsForUser(userGuid);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ModelState.AddModelError("", ex.Message);
+                ViewBag.UserId = userGuid;
+                return View();
             }
             return RedirectToAction("Index");
         }
@@ -458,7 +469,7 @@ namespace TrainingManager.Controllers.TrainingManager
 
         public ActionResult History(Guid id)
         {
-            var context = new SYNEMEXContext();
+            using var context = new SYNEMEXContext();
             var recordHistories = new List<HistoryModel>();
             var record = EvidenceRecord.GetById(id);
             var course = GetAssociatedTrainingCourse(record);
