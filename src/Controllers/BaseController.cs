@@ -1842,8 +1842,9 @@ order by c.title {3}
                                 }
                             }
                             catch (Exception ex) {
-                                NotificationErrorMessage = NotificationErrorMessage + ": " + ex.Message +
-                                                           Environment.NewLine;
+                                exception = ex;
+                                NotificationErrorMessage = NotificationErrorMessage + ": " +
+                                                           HttpUtility.JavaScriptStringEncode(ex.Message + Environment.NewLine);
                             }
                         }
                     } catch (Exception e)

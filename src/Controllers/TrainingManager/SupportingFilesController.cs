@@ -34,7 +34,7 @@ namespace TrainingManager.Controllers.TrainingManager
 
             //try to get the user id from the current user or generate a guid
             Guid currentUserId = Guid.NewGuid();
-            User currentUser = SYNEMEX.PDL.Users.Domain.User.GetByUserName(userName);
+            User currentUser = SYNEMEX.PDL.Users.Domain.User.GetByUserName(User.Identity.Name);
             if (currentUser != null && currentUser.Id != null)
                 currentUserId = currentUser.Id.Value;
 
@@ -44,6 +44,7 @@ namespace TrainingManager.Controllers.TrainingManager
             }
             catch (Exception ex)
             {
+                result = "{\"result\" : false, \"resultText\" : \"" + HttpUtility.JavaScriptStringEncode(ex.Message) + "\"}";
             }
             return RedirectToAction("SupportingFiles", "TrainingRecords",   new { id = trainingRecordId, userGuid = currentUserId, layoutString = layout, json = result });
         }
@@ -71,7 +72,9 @@ namespace TrainingManager.Controllers.TrainingManager
             }
             catch (Exception ex)
             {
+                result = "{\"result\" : false, \"resultText\" : \"" + HttpUtility.JavaScriptStringEncode(ex.Message) + "\"}";
             }
+            Response.Write(result);
         }
 
         /// <summary>
@@ -92,12 +95,12 @@ namespace TrainingManager.Controllers.TrainingManager
             {
                 try
                 {
-                    DeleteSupportingFile(resourceId, recordId);
-                    return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = recordId, userGuid = userId, layoutString = lyt });
+                    String result = DeleteSupportingFile(resourceId, recordId);
+                    return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = recordId, userGuid = userId, layoutString = lyt, json = result });
                 }
                 catch (Exception ex)
                 {
-
+                    return RedirectToAction("SupportingFiles", "TrainingRecords", new { id = recordId, userGuid = userId, layoutString = lyt, json = "{\"result\" : false, \"resultText\" : \"" + HttpUtility.JavaScriptStringEncode(ex.Message) + "\"}" });
                 }
             }
             return null;
@@ -106,12 +109,14 @@ namespace TrainingManager.Controllers.TrainingManager
         #region Private
 
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public bool LinkSupportingFile(Guid id, Guid trainingRecordId)
         {
             IEvidenceManagerItem supportingFile = SupportingFilesProvider.GetById(id);
             EvidenceRecord trainingRecord = EvidenceRecord.GetById(trainingRecordId);
 
-            if (supportingFile != null && trainingRecord != null)
+            if (supportingFile != null && trainingRecord != null && (User.IsInRole("BR_EmployerAdmin") || trainingRecord.OwnerId == SYNEMEX.PDL.Users.Domain.User.GetByUserName(User.Identity.Name).Id))
             {
                 SupportingFilesProvider.AssociateItemWithTrainingRecord(supportingFile, trainingRecord);
                 return true;
@@ -123,12 +128,14 @@ namespace TrainingManager.Controllers.TrainingManager
 
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public bool UnlinkSupportingFile(Guid id, Guid trainingRecordId)
         {
             IEvidenceManagerItem supportingFile = SupportingFilesProvider.GetById(id);
             EvidenceRecord trainingRecord = EvidenceRecord.GetById(trainingRecordId);
 
-            if (supportingFile != null && trainingRecord != null)
+            if (supportingFile != null && trainingRecord != null && (User.IsInRole("BR_EmployerAdmin") || trainingRecord.OwnerId == SYNEMEX.PDL.Users.Domain.User.GetByUserName(User.Identity.Name).Id))
             {
                 SupportingFilesProvider.DissociateItemFromTrainingRecord(supportingFile, trainingRecord);
                 return true;
@@ -161,6 +168,8 @@ namespace TrainingManager.Controllers.TrainingManager
 
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult LinkSupportingFileViaAjax(Guid supportingFileId, Guid trainingRecordId)
         {
             var result = LinkSupportingFile(supportingFileId, trainingRecordId);
@@ -171,6 +180,8 @@ namespace TrainingManager.Controllers.TrainingManager
             return Json(jsonResult, JsonRequestBehavior.AllowGet);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult UnlinkSupportingFileAction(Guid supportingFileId, Guid trainingRecordId, Guid userId, string lyt = "")
         {
             var result = UnlinkSupportingFile(supportingFileId, trainingRecordId);
@@ -183,6 +194,8 @@ namespace TrainingManager.Controllers.TrainingManager
             return null;
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult UnlinkSupportingFileViaAjax(Guid supportingFileId, Guid trainingRecordId)
         {
             var result = UnlinkSupportingFile(supportingFileId, trainingRecordId);
