@@ -195,8 +195,8 @@ namespace TrainingManager.Tests
                 Assert.Contains("<td>" + keywords[10] + "</td>", secondPage);
                 var id = Regex.Match(secondPage, "ToggleMasterKeyword\\?id=([0-9a-f-]{36})").Groups[1].Value;
 
-                client.Get("TrainingCoursesAdmin/ToggleKeywordAdminOnly?id=" + id + "&adminOnly=true");
-                client.Get("TrainingCoursesAdmin/ToggleMasterKeyword?id=" + id);
+                Assert.Equal(HttpStatusCode.Found, Press(client, secondPage, "ToggleKeywordAdminOnly", id).StatusCode);
+                Assert.Equal(HttpStatusCode.Found, Press(client, secondPage, "ToggleMasterKeyword", id).StatusCode);
                 Assert.Matches("<td>" + keywords[10] + "</td>\\s*<td>Yes</td>\\s*<td>Yes</td>", client.GetString(search + "&page=2"));
 
                 Assert.Equal(HttpStatusCode.Found, Submit(client, "TrainingCoursesAdmin/EditKeyword/" + id, "Keyword=" + prefix + " renamed").StatusCode);
@@ -209,9 +209,31 @@ namespace TrainingManager.Tests
                 Submit(client, "TrainingCoursesAdmin/Edit/" + CourseId(client, edited), "Keywords=" + prefix + " renamed");
                 Assert.Equal("3", Query("SELECT count(*) FROM KeyWordLinkObject WHERE KeyWordId = @p", id));
 
-                Assert.Equal(HttpStatusCode.Found, client.Get("TrainingCoursesAdmin/DeleteKeyword?id=" + id).StatusCode);
+                Assert.Equal(HttpStatusCode.Found, Press(client, client.GetString(search), "DeleteKeyword", id).StatusCode);
                 Assert.DoesNotContain("renamed", client.GetString(search));
                 Assert.Equal("0", Query("SELECT (SELECT count(*) FROM Keywords WHERE Id = @p) + (SELECT count(*) FROM KeyWordLinkObject WHERE KeyWordId = @p)", id));
+            }
+        }
+
+        // Keywords change only through the page's buttons (POST with its token) and for holders of the keyword role.
+        [Fact]
+        public void KeywordChangesNeedThePostAndTheKeywordRole()
+        {
+            using (var client = Admin())
+            using (var member = _site.NewClient())
+            {
+                var keyword = Unique("kept").Replace(" ", "");
+                Create(client, Unique("Kept keyword"), "Keywords=" + keyword);
+                var id = Regex.Match(client.GetString("TrainingCoursesAdmin/Keywords?searchTerm=" + keyword), "DeleteKeyword\\?id=([0-9a-f-]{36})").Groups[1].Value;
+
+                Assert.Equal(HttpStatusCode.NotFound, client.Get("TrainingCoursesAdmin/DeleteKeyword?id=" + id).StatusCode);
+                using (var fresh = Admin())
+                    Assert.Equal(HttpStatusCode.Found, Press(fresh, fresh.GetString("TrainingCoursesAdmin/Keywords?searchTerm=" + keyword), "ToggleKeywordAdminOnly", id).StatusCode);
+                member.SignIn("member");
+                var token = Fields(member.GetString("TrainingRecords/Create"))["__RequestVerificationToken"];
+                foreach (var action in new[] { "DeleteKeyword", "ToggleMasterKeyword" })
+                    Assert.Equal("/", member.PostForm("TrainingCoursesAdmin/" + action + "?id=" + id, Form("__RequestVerificationToken=" + token)).Headers.Location.OriginalString);
+                Assert.Equal(keyword + "|0", Query("SELECT Keyword || '|' || Master FROM Keywords WHERE Id = @p", id));
             }
         }
 
@@ -240,6 +262,43 @@ namespace TrainingManager.Tests
             }
         }
 
+        // The reason is shown as text in the rules table.
+        [Fact]
+        public void ExtensionReasonsAreEncodedInTheTable()
+        {
+            using (var client = Admin())
+            {
+                var name = Unique("Encoded");
+                Create(client, name);
+                var id = CourseId(client, name);
+                client.PostForm("TrainingCoursesAdmin/UpdateExtension", Form("courseId=" + id, "reason=Injury & illness", "periodUnit=Month", "periodvalue=2"));
+                Assert.Contains("<strong>Injury &amp; illness</strong>", Body(client.PostForm("TrainingCoursesAdmin/GetExtensions", Form("courseId=" + id))));
+            }
+        }
+
+        // Extension rules and availability change only for holders of the course role.
+        [Fact]
+        public void ExtensionRulesAndAvailabilityNeedTheCourseRole()
+        {
+            using (var client = Admin())
+            using (var member = _site.NewClient())
+            {
+                var name = Unique("Guarded");
+                Create(client, name);
+                var id = CourseId(client, name);
+                client.PostForm("TrainingCoursesAdmin/UpdateExtension", Form("courseId=" + id, "reason=Kept", "periodUnit=Month", "periodvalue=2"));
+                var rule = Query("SELECT Id FROM ef_ExtensionRule WHERE CourseId = @p", id);
+                Query("INSERT INTO tbl_relationshipLinks (Id, sourceObjectID, targetObjectID, linkName) VALUES (@p1, @p, @p2, 'CourseAvailability')", id, Guid.NewGuid().ToString(), Child);
+
+                member.SignIn("member");
+                Assert.Equal("/", member.PostForm("TrainingCoursesAdmin/UpdateExtension", Form("id=" + rule, "courseId=" + id, "reason=Changed", "periodUnit=Year", "periodvalue=1")).Headers.Location.OriginalString);
+                Assert.Equal("/", member.Get("TrainingCoursesAdmin/DeleteExtension?id=" + rule).Headers.Location.OriginalString);
+                Assert.Equal("/", member.Get("TrainingCoursesAdmin/MakeUnavailable?id=" + id + "&orgId=" + Child).Headers.Location.OriginalString);
+                Assert.Equal("Kept|", Query("SELECT Reason || '|' || ifnull(DeletedOn, '') FROM ef_ExtensionRule WHERE Id = @p", rule));
+                Assert.Equal(Child, Query("SELECT targetObjectID FROM tbl_relationshipLinks WHERE sourceObjectID = @p AND linkName = 'CourseAvailability'", id));
+            }
+        }
+
         private SiteClient Admin()
         {
             var client = _site.NewClient();
@@ -259,6 +318,13 @@ namespace TrainingManager.Tests
             var response = Submit(client, "TrainingCoursesAdmin/Create", defaults.Concat(fields).ToArray());
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
             return client.GetString("TrainingCoursesAdmin/Index");
+        }
+
+        /// <summary>Presses the page's button that posts to the action for the given id, as a browser would.</summary>
+        private static HttpResponseMessage Press(SiteClient client, string page, string action, string id)
+        {
+            var form = Regex.Match(page, "<form[^>]*action=\"([^\"]*" + action + "\\?id=" + id + "[^\"]*)\">(.*?)</form>");
+            return client.PostForm(WebUtility.HtmlDecode(form.Groups[1].Value).TrimStart('/'), Fields(form.Groups[2].Value));
         }
 
         /// <summary>Posts the page's form as a browser would, with the given fields changed.</summary>

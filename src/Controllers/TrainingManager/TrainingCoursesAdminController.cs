@@ -519,10 +519,10 @@ namespace TrainingManager.Controllers.TrainingManager
                 url = $"{SystemUrl}{TrainingRecordUpdateExpiryApiController}/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}/{"ManualOverride"}";
             }
 
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
 
-            var task = httpClient.GetAsync(url);
-            return task.Result.Content.ReadAsStringAsync();
+            using var response = httpClient.GetAsync(url).Result;
+            return Task.FromResult(response.Content.ReadAsStringAsync().Result);
         }
 
         private Task<string> UpdateTrainingRecordExpiryDatesMax(Guid organisationId, Guid courseId, bool exludeOverride = false)
@@ -533,10 +533,10 @@ namespace TrainingManager.Controllers.TrainingManager
                 url = $"{SystemUrl}{(TrainingRecordUpdateExpiryApiController + "/Max")}/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}/{"ManualOverride"}";
             }
 
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
 
-            var task = httpClient.GetAsync(url);
-            return task.Result.Content.ReadAsStringAsync();
+            using var response = httpClient.GetAsync(url).Result;
+            return Task.FromResult(response.Content.ReadAsStringAsync().Result);
         }
 
         // GET: TrainingCoursesAdmin/Delete/5
@@ -643,8 +643,17 @@ namespace TrainingManager.Controllers.TrainingManager
             return View(viewModel);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult ToggleKeywordAdminOnly(Guid id, bool adminOnly, string searchTerm = "", int page = 1, int pageSize = 10)
         {
+            #region Permission Checks
+
+            if (!User.IsInRole("BR_AdminManageKeywordsAccess"))
+                return Redirect("~/");
+
+            #endregion Permission Checks
+
             using (var ctx = new KeywordsContext())
             {
                 var keyword = ctx.GetKeywordsById(id);
@@ -660,8 +669,17 @@ namespace TrainingManager.Controllers.TrainingManager
             return RedirectToAction("Keywords", new { searchTerm = searchTerm, page = page, pageSize = pageSize });
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult ToggleMasterKeyword(Guid id, string searchTerm = "", int page = 1, int pageSize = 10)
         {
+            #region Permission Checks
+
+            if (!User.IsInRole("BR_AdminManageKeywordsAccess"))
+                return Redirect("~/");
+
+            #endregion Permission Checks
+
             using (var ctx = new KeywordsContext())
             {
                 var keyword = ctx.Keywords.First(k => k.Id == id);
@@ -676,6 +694,13 @@ namespace TrainingManager.Controllers.TrainingManager
 
         public ActionResult EditKeyword(Guid id)
         {
+            #region Permission Checks
+
+            if (!User.IsInRole("BR_AdminManageKeywordsAccess"))
+                return Redirect("~/");
+
+            #endregion Permission Checks
+
             using (var ctx = new KeywordsContext())
             {
                 var keyword = ctx.GetKeywordsById(id);
@@ -692,6 +717,12 @@ namespace TrainingManager.Controllers.TrainingManager
         [HttpPost]
         public ActionResult EditKeyword(Keywords keywords)
         {
+            #region Permission Checks
+
+            if (!User.IsInRole("BR_AdminManageKeywordsAccess"))
+                return Redirect("~/");
+
+            #endregion Permission Checks
 
             try
             {
@@ -704,14 +735,24 @@ namespace TrainingManager.Controllers.TrainingManager
             catch (Exception exception)
             {
                 TempData["EditError"] = $"Keyword was not edited: {exception.Message}";
+                return RedirectToAction("Keywords");
             }
 
             TempData["EditSuccess"] = "Keyword successfully edited";
             return RedirectToAction("Keywords");
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteKeyword(Guid id)
         {
+            #region Permission Checks
+
+            if (!User.IsInRole("BR_AdminManageKeywordsAccess"))
+                return Redirect("~/");
+
+            #endregion Permission Checks
+
             try
             {
                 using (var ctx = new KeywordsContext())
@@ -729,6 +770,7 @@ namespace TrainingManager.Controllers.TrainingManager
             catch (Exception ex)
             {
                 TempData["DeleteError"] = ex.Message;
+                return RedirectToAction("Keywords");
             }
 
             TempData["DeleteSuccess"] = "Keyword successfully deleted";
@@ -910,7 +952,7 @@ namespace TrainingManager.Controllers.TrainingManager
         public ActionResult GetExtensions(Guid courseId)
         {
             string template = string.Empty;
-            var ctx = new SYNEMEXContext();
+            using var ctx = new SYNEMEXContext();
 
             var topTemp = "<table class='table'><thead><tr><th>Reason</th><th>Validation Period</th><th>Number</th><th></th></tr></thead><tbody id='tableBody'>";
             var bottomTemp = "</tbody></table>";
@@ -930,7 +972,7 @@ namespace TrainingManager.Controllers.TrainingManager
                     var type = (ExpiryUnit)Enum.Parse(typeof(ExpiryUnit),
                                     FormBuilder.ExpiryPeriodUnit.ToString());
                     template += "<tr>";
-                    var tr1 = $"<td><strong>{FormBuilder.Reason}</strong></td>";
+                    var tr1 = $"<td><strong>{HttpUtility.HtmlEncode(FormBuilder.Reason)}</strong></td>";
                     var tr2 = $"<td>{type}</td>";
                     var tr3 = $"<td>{FormBuilder.ExpiryPeriodValue}</td>";
                     var tr4 = $"<td><a  href='/TrainingCoursesAdmin/EditExtension/{courseId}/?eId={FormBuilder.Id}' id='lnkEditFB' id='lnkEditFB' title='Edit this record'><i class='fa fa-pencil'></i> Edit</a>  <a href = 'javascript:void(0);' onclick=\"DeleteExtension('{FormBuilder.Id}')\" id='lnkDeleteFB' title='Delete this extension'><i class='fa fa-times-circle'></i> Delete</a></td>";
@@ -953,9 +995,10 @@ namespace TrainingManager.Controllers.TrainingManager
 
             if (!string.IsNullOrEmpty(eIDGuid))
             {
-                var ctx = new SYNEMEXContext();
+                using var ctx = new SYNEMEXContext();
+                var extensionId = new Guid(eIDGuid);
                 var data = ctx.ExtensionRule
-                    .FirstOrDefault(a => a.Id == new Guid(eIDGuid));
+                    .FirstOrDefault(a => a.Id == extensionId);
 
                 result.extensionId = data.Id;
                 result.Reason = data.Reason;
@@ -976,9 +1019,15 @@ namespace TrainingManager.Controllers.TrainingManager
 
         public ActionResult DeleteExtension(string id)
         {
-            var ctx = new SYNEMEXContext();
+            #region Permission Check
+            if (!User.IsInRole("BR_AdminManageTrainingCoursesAccess"))
+                return Redirect("~/");
+            #endregion Permission Check
+
+            using var ctx = new SYNEMEXContext();
+            var extensionId = new Guid(id);
             var data = ctx.ExtensionRule
-                .FirstOrDefault(a => a.Id == new Guid(id));
+                .FirstOrDefault(a => a.Id == extensionId);
 
             if (data != null)
             {
@@ -992,7 +1041,12 @@ namespace TrainingManager.Controllers.TrainingManager
 
         public ActionResult UpdateExtension(Guid? id, Guid courseId, string reason, string periodUnit, string periodvalue)
         {
-            var ctx = new SYNEMEXContext();
+            #region Permission Check
+            if (!User.IsInRole("BR_AdminManageTrainingCoursesAccess"))
+                return Redirect("~/");
+            #endregion Permission Check
+
+            using var ctx = new SYNEMEXContext();
             var data = (ExpiryUnit)Enum.Parse(typeof(ExpiryUnit), periodUnit);
             var period = Convert.ToInt32(periodvalue);
 
@@ -1028,6 +1082,11 @@ namespace TrainingManager.Controllers.TrainingManager
 
         public ActionResult MakeUnavailable(Guid id, Guid orgId)
         {
+            #region Permission Check
+            if (!User.IsInRole("BR_AdminManageTrainingCoursesAccess"))
+                return Redirect("~/");
+            #endregion Permission Check
+
             if (id != Guid.Empty && orgId != Guid.Empty)
             {
                 var course = CoursesProvider.GetCourseById(id);
