@@ -14,7 +14,8 @@ namespace TrainingManager.Alerts
 {
     public class AlertsHandler
     {
-        protected static readonly AlertContext Ac = new AlertContext();
+        // A new context on each use: a shared one is not safe across threads and keeps failed adds.
+        protected static AlertContext Ac { get { return new AlertContext(); } }
         /// <summary>
         /// Any value other than "true" or "false" makes Convert.ToBoolean throw when the handler is
         /// constructed.

@@ -13,8 +13,8 @@ using SYNEMEX.Database.DAO.Components.Email.Models;
 namespace TrainingManager.Alerts
 {
     /// <summary>
-    /// Builds emails from organisation templates and sends them. Providers and the database context
-    /// are resolved once and held statically.
+    /// Builds emails from organisation templates and sends them. Providers are resolved once and held
+    /// statically; each use of the database context gets a new one.
     /// </summary>
     public class EmailGenerator
     {
@@ -69,12 +69,10 @@ namespace TrainingManager.Alerts
                     { "assessmentDetails", "" }
                 };
 
-        private static SYNEMEXContext _synemexContext;
-
         protected static SYNEMEXContext SynemexContext
         {
-            // Created on first use and reused by every later call in the process.
-            get { return _synemexContext ?? (_synemexContext = new SYNEMEXContext()); }
+            // A new context on each use: a shared one is not safe across threads and keeps stale rows.
+            get { return new SYNEMEXContext(); }
         }
 
         //Non role specific email sending.
@@ -164,8 +162,9 @@ namespace TrainingManager.Alerts
                     // spaces included.
                     ccRecipients.AddRange(emailSetting.EmailText.Split(','));
                     // Role names must match exactly, case included.
-                    var userRoles = emailSetting.Roles.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (userRoles.Any())
+                    var userRoles = emailSetting.Roles.Split(',');
+                    // Without a known role the query would have no SELECT, so none is run.
+                    if (userRoles.Intersect(new[] { "EmployerAdmin", "LineManager", "ExternalViewer", "OrganisationManager", "TeamManager" }).Any())
                     {
                         //Need to add this string to the start of an sql statement that uses it
                         var staticCommandsForSql = @"

@@ -97,12 +97,14 @@ namespace TrainingManager.Tests
             Assert.Empty(MailsAbout(between.Name, 0));
         }
 
-        // A setting with no copy roles copies its fixed addresses only, and the run goes on to the later records.
-        [Fact]
-        public void EmptyCopyRolesStillMailAndTheRunGoesOn()
+        // A setting with no known copy roles copies its fixed addresses only, and the run goes on to the later records.
+        [Theory]
+        [InlineData("")]
+        [InlineData("Foo")]
+        public void EmptyCopyRolesStillMailAndTheRunGoesOn(string roles)
         {
             TestEnvironment.Execute("DELETE FROM EmailUserlink WHERE UserId = @p0", _member);
-            TestEnvironment.Execute("INSERT INTO EmailUserlink (Id, UserId, EmailText, Roles) VALUES (@p0, @p1, 'records@northfield.example', '')", Guid.NewGuid(), _member);
+            TestEnvironment.Execute("INSERT INTO EmailUserlink (Id, UserId, EmailText, Roles) VALUES (@p0, @p1, 'records@northfield.example', @p2)", Guid.NewGuid(), _member, roles);
             var first = MakeRecord(Unique("NoRoles"), _admin, 14);
             var later = MakeRecord(Unique("NoRolesLater"), _admin, 14);
 
