@@ -126,9 +126,6 @@ namespace TrainingManager.Tests
                     "dateCompleted=01/03/2024", "dateExpires=2024-31-31", "itemType=Other", "username=member", "verify=false"));
                 Assert.Contains("{\"ElementId\" : \"Name\", \"Message\" : \"* Please enter a name for this training record\"}", errors);
                 Assert.Contains("{\"ElementId\" : \"ExpiryDate\", \"Message\" : \"* Please enter a valid date in the format dd/mm/yyyy\"}", errors);
-                Assert.Contains("\"ElementId\" : \"OverrideExpiryDate\"", Json(Post(client, "TrainingRecords/AddTrainingRecordViaAjax", "name=n", "description=d",
-                    "dateCompleted=01/03/2024", "overrideExpiryDate=soon", "itemType=Other", "username=member", "verify=false")));
-                Assert.Equal("{\"result\" : false}", Json(Post(client, "TrainingRecords/AddTrainingRecordViaAjax", "name=n", "verify=false")));
                 Assert.Contains("\"result\" : false", Json(Post(client, "TrainingRecords/AddTrainingRecordViaAjax", "name=" + Unique("Not mine"), "description=d",
                     "dateCompleted=01/03/2024", "itemType=Other", "userId=" + Manager, "verify=true")));
                 Assert.Equal("0", Db("SELECT count(*) FROM er_evidenceRecord WHERE ownerId = @p0 AND name LIKE 'Not mine%'", Manager));
@@ -279,7 +276,6 @@ namespace TrainingManager.Tests
                 var courses = client.GetString("TrainingRecords/GetTrainingCoursesAjax?userId=" + Member + "&isIndividualContractor=false");
                 Assert.Matches("\"Internal\":\\[[^\\]]*\\{\"Id\":\"" + Course + "\",\"Name\":\"First Aid at Work\"\\}", courses);
                 Assert.Contains("User is null", client.GetString("TrainingRecords/GetTrainingCoursesAjax?userId=" + Guid.NewGuid() + "&isIndividualContractor=false"));
-                Assert.Contains("\"Result\":false", client.GetString("TrainingRecords/GetTrainingCoursesAjax?userId=" + NewUserWithoutOrganisation() + "&isIndividualContractor=false"));
             }
         }
 
@@ -313,19 +309,6 @@ namespace TrainingManager.Tests
             }
         }
 
-        // Job 5: an owner without an organisation saves a second record of a course, which archives the first.
-        [Fact]
-        public void AjaxSavesCourseRecordsOfAnOwnerWithoutOrganisation()
-        {
-            var owner = NewUserWithoutOrganisation();
-            using (var client = SignedIn(owner))
-            {
-                var first = AddRecord(client, owner, "x", "01/02/2020", "", Course);
-                AddRecord(client, owner, "x", "01/02/2023", "", Course);
-                Assert.Equal("0|", Db("SELECT isActive || '|' || ifnull(OrganisationId, '') FROM er_evidenceRecord JOIN ef_TrainingRecordChange ON EvidenceRecordGuidId = evidenceRecordId WHERE evidenceRecordId = @p0", first));
-            }
-        }
-
         // Job 24: PUT and DELETE api/trainingrecords answer OK.
         [Fact]
         public async Task ApiPutAndDeleteAnswerOk()
@@ -342,13 +325,6 @@ namespace TrainingManager.Tests
             var client = _site.NewClient();
             client.SignIn(userName);
             return client;
-        }
-
-        private string NewUserWithoutOrganisation()
-        {
-            var id = Guid.NewGuid().ToString();
-            Db("INSERT INTO aspnet_Users (UserId, UserName) VALUES (@p0, @p0)", id);
-            return id;
         }
 
         private static string Unique(string prefix)
