@@ -116,7 +116,7 @@ namespace TrainingManager.Controllers.TrainingManager
             IEvidenceManagerItem supportingFile = SupportingFilesProvider.GetById(id);
             EvidenceRecord trainingRecord = EvidenceRecord.GetById(trainingRecordId);
 
-            if (supportingFile != null && trainingRecord != null && (User.IsInRole("BR_EmployerAdmin") || trainingRecord.OwnerId == SYNEMEX.PDL.Users.Domain.User.GetByUserName(User.Identity.Name).Id))
+            if (supportingFile != null && trainingRecord != null && (User.IsInRole("BR_EmployerAdmin") || trainingRecord.OwnerId == GetCurrentLoggedInUser().Id))
             {
                 SupportingFilesProvider.AssociateItemWithTrainingRecord(supportingFile, trainingRecord);
                 return true;
@@ -135,7 +135,7 @@ namespace TrainingManager.Controllers.TrainingManager
             IEvidenceManagerItem supportingFile = SupportingFilesProvider.GetById(id);
             EvidenceRecord trainingRecord = EvidenceRecord.GetById(trainingRecordId);
 
-            if (supportingFile != null && trainingRecord != null && (User.IsInRole("BR_EmployerAdmin") || trainingRecord.OwnerId == SYNEMEX.PDL.Users.Domain.User.GetByUserName(User.Identity.Name).Id))
+            if (supportingFile != null && trainingRecord != null && (User.IsInRole("BR_EmployerAdmin") || trainingRecord.OwnerId == GetCurrentLoggedInUser().Id))
             {
                 SupportingFilesProvider.DissociateItemFromTrainingRecord(supportingFile, trainingRecord);
                 return true;
