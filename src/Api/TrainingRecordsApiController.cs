@@ -343,7 +343,7 @@ namespace TrainingManager.Api
           ValidityDate = validityDate,
           ValidityOverride = validityOverride,
           Id = (viewModel.Id == null || viewModel.Id == Guid.Empty)
-            ? (Guid?) null
+            ? null
             : viewModel.Id
         };
 

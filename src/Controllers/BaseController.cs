@@ -601,7 +601,6 @@ namespace TrainingManager.Controllers
                         }
                     }
                     var evidenceRecord = new EvidenceRecord();
-                    EvidenceRecord evidenceRecord1 = evidenceRecord;
                     evidenceRecord.Name = viewModel.Name;
                     evidenceRecord.Description = viewModel.Description;
                     evidenceRecord.OwnerId = viewModel.OwnerId;
@@ -612,7 +611,7 @@ namespace TrainingManager.Controllers
                     evidenceRecord.IsAccredited = viewModel.IsAccredited;
                     evidenceRecord.IsActive = viewModel.IsActive;
                     evidenceRecord.IsVerified = viewModel.IsVerified;
-                    evidenceRecord1.RecordCreatedDate = viewModel.RecordCreatedDate ?? DateTime.Now;
+                    evidenceRecord.RecordCreatedDate = viewModel.RecordCreatedDate ?? DateTime.Now;
                     evidenceRecord.RecordType = viewModel.SelectedItemType;
                     evidenceRecord.Source = viewModel.Source;
                     evidenceRecord.LastUpdated = DateTime.Now;
@@ -621,11 +620,10 @@ namespace TrainingManager.Controllers
                     evidenceRecord.ExtensionReason = viewModel.ExtensionReason;
                     evidenceRecord.ValidityDate = validityDate;
                     evidenceRecord.ValidityOverride = validityOveride;
-                    EvidenceRecord evidenceRecord2 = evidenceRecord;
                     if (viewModel.Id.HasValue) {
-                        evidenceRecord2.Id = viewModel.Id;
+                        evidenceRecord.Id = viewModel.Id;
                     }
-                    return evidenceRecord2;
+                    return evidenceRecord;
                 } catch (Exception) {
                     return null;
                 }
@@ -674,7 +672,6 @@ namespace TrainingManager.Controllers
                         }
                     }
                     var evidenceRecord = new EvidenceRecord();
-                    EvidenceRecord evidenceRecord1 = evidenceRecord;
                     evidenceRecord.Name = viewModel.Name;
                     evidenceRecord.Description = viewModel.Description;
                     evidenceRecord.OwnerId = viewModel.OwnerId;
@@ -685,7 +682,7 @@ namespace TrainingManager.Controllers
                     evidenceRecord.IsAccredited = viewModel.IsAccredited;
                     evidenceRecord.IsActive = viewModel.IsActive;
                     evidenceRecord.IsVerified = viewModel.IsVerified;
-                    evidenceRecord1.RecordCreatedDate = viewModel.RecordCreatedDate ?? DateTime.Now;
+                    evidenceRecord.RecordCreatedDate = viewModel.RecordCreatedDate ?? DateTime.Now;
                     evidenceRecord.RecordType = viewModel.SelectedItemType;
                     evidenceRecord.Source = viewModel.Source;
                     evidenceRecord.LastUpdated = DateTime.Now;
@@ -694,8 +691,7 @@ namespace TrainingManager.Controllers
                     evidenceRecord.ExtensionReason = viewModel.ExtensionReason;
                     evidenceRecord.ValidityDate = validityDate;
                     evidenceRecord.ValidityOverride = validityOveride;
-                    EvidenceRecord evidenceRecord2 = evidenceRecord;
-                    return evidenceRecord2;
+                    return evidenceRecord;
                 }
                 catch (Exception)
                 {
@@ -714,7 +710,7 @@ namespace TrainingManager.Controllers
                         Name = evidence.Name,
                         Description = evidence.Description,
                         OwnerId = evidence.OwnerId,
-                        CreatedByUserId = !(Guid.Empty == evidence.CreatedByUserId) ? evidence.CreatedByUserId : Guid.Empty,
+                        CreatedByUserId = evidence.CreatedByUserId,
                         CompletedDate = evidence.CompletedDate,
                         ExpiryDate = evidence.ExpiryDate,
                         ExternalIdentifier = evidence.ExternalIdentifier,
@@ -1344,20 +1340,19 @@ order by c.title {3}
             TrainingRecordsResultsViewModel trainingRecordsResultsViewModel) {
             var trainingRecordViewModels = trainingRecordsResultsViewModel.TrainingRecordViewModels;
             string selectedSortByItemType = trainingRecordsResultsViewModel.SelectedSortTrainingRecordsBy;
-            var tempTrainingRecordViewModels = trainingRecordViewModels;
             var trainingRecordModels = new List<TrainingRecordViewModel>();
             //if were not getting all records or unverified records
             if (selectedSortByItemType != "All" && selectedSortByItemType != "Unverified")
             {
                 trainingRecordModels.AddRange(
-                    tempTrainingRecordViewModels.Where(
+                    trainingRecordViewModels.Where(
                         trainingRecordViewModel => trainingRecordViewModel.SelectedItemType.Equals(selectedSortByItemType) && trainingRecordViewModel.IsVerified));
             }
                 //if were not getting all records
             else if (selectedSortByItemType == "Unverified")
             {
                 trainingRecordModels.AddRange(
-                    tempTrainingRecordViewModels.Where(
+                    trainingRecordViewModels.Where(
                         trainingRecordViewModel => trainingRecordViewModel.IsVerified == false || trainingRecordViewModel.SelectedItemType == "Unverified"));
             }
             else {
@@ -2152,7 +2147,7 @@ order by c.title {3}
                     var resourceSafeName = CheckForTimestampAndStrip(resource.FileName);
                     var extension = GetFileExtension(resourceSafeName);
                     var resourceId = resource.Id;
-                    var trainingRecordId = evidence != null ? evidence.Id : new Guid(Guid.Empty.ToString());
+                    var trainingRecordId = evidence != null ? evidence.Id : Guid.Empty;
                     innerString += "{";
                     innerString = innerString + "\"name\" : \"" + resourceSafeName + "\"";
                     innerString = innerString + ", \"extension\" : \"" + extension + "\"";

@@ -289,7 +289,7 @@ namespace TrainingManager.Controllers.TrainingManager
             if (course != null)
                 TempData["CreateSuccess"] = string.Format("The course: {0}, was successfully created", course.Title);
             else
-                TempData["CreateError"] = string.Format("There was a problem creating the course");
+                TempData["CreateError"] = "There was a problem creating the course";
 
             return RedirectToAction("Index");
         }
@@ -516,7 +516,7 @@ namespace TrainingManager.Controllers.TrainingManager
             var url = $"{SystemUrl}{TrainingRecordUpdateExpiryApiController}/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}";
             if (exludeOverride)
             {
-                url = $"{SystemUrl}{TrainingRecordUpdateExpiryApiController}/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}/{"ManualOverride"}";
+                url = $"{SystemUrl}{TrainingRecordUpdateExpiryApiController}/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}/ManualOverride";
             }
 
             using var httpClient = new HttpClient();
@@ -527,10 +527,10 @@ namespace TrainingManager.Controllers.TrainingManager
 
         private Task<string> UpdateTrainingRecordExpiryDatesMax(Guid organisationId, Guid courseId, bool exludeOverride = false)
         {
-            var url = $"{SystemUrl}{(TrainingRecordUpdateExpiryApiController + "/Max")}/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}";
+            var url = $"{SystemUrl}{TrainingRecordUpdateExpiryApiController}/Max/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}";
             if (exludeOverride)
             {
-                url = $"{SystemUrl}{(TrainingRecordUpdateExpiryApiController + "/Max")}/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}/{"ManualOverride"}";
+                url = $"{SystemUrl}{TrainingRecordUpdateExpiryApiController}/Max/{organisationId}/{TrainingRecordUpdateExpiryApiMethod}/{courseId}/ManualOverride";
             }
 
             using var httpClient = new HttpClient();
@@ -552,7 +552,7 @@ namespace TrainingManager.Controllers.TrainingManager
             CoursesProvider.DeleteCourseFromMasterCourse(course);
 
             if (course == null)
-                TempData["DeleteSuccess"] = string.Format("Unable to complete the course delete");
+                TempData["DeleteSuccess"] = "Unable to complete the course delete";
             else
                 TempData["DeleteSuccess"] = string.Format("The course: {0}, was successfully deleted", course.Title);
 
@@ -961,7 +961,7 @@ namespace TrainingManager.Controllers.TrainingManager
                                 .Where(a => a.CourseId == courseId)
                                 .OrderBy(a => a.Reason).ToList();
 
-            template = topTemp + $"<tr><td colspan='4'>No results found</td></tr>" + bottomTemp;
+            template = topTemp + "<tr><td colspan='4'>No results found</td></tr>" + bottomTemp;
 
             if (data.Any())
             {
@@ -983,20 +983,18 @@ namespace TrainingManager.Controllers.TrainingManager
                 template += bottomTemp;
             }
 
-            return Content($"{template}");
+            return Content(template);
         }
 
         public ActionResult EditExtension(Guid id, string eId = "")
         {
-            var eIDGuid = eId;
-
             var result = new ExtensionModel();
             result.courseId = id;
 
-            if (!string.IsNullOrEmpty(eIDGuid))
+            if (!string.IsNullOrEmpty(eId))
             {
                 using var ctx = new SYNEMEXContext();
-                var extensionId = new Guid(eIDGuid);
+                var extensionId = new Guid(eId);
                 var data = ctx.ExtensionRule
                     .FirstOrDefault(a => a.Id == extensionId);
 

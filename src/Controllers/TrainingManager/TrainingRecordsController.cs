@@ -52,7 +52,6 @@ namespace TrainingManager.Controllers.TrainingManager
             using var db = new SYNEMEXContext();
             var userRecordHistory = new List<TrainingRecordChange>();
             var updatedViewModel = new TrainingRecordsResultsViewModel();
-            var listOftraniningRecordViewModels = new List<TrainingRecordViewModel>();
             if (viewModel != null)
             {
               
@@ -218,10 +217,9 @@ namespace TrainingManager.Controllers.TrainingManager
             ViewBag.Verify = true;
             ViewBag.RecordId = id;
             ViewBag.UserId = userId;
-            var layout = layoutString;
-            if (!String.IsNullOrEmpty(layout))
+            if (!String.IsNullOrEmpty(layoutString))
             {
-                return View("Edit", layout);
+                return View("Edit", layoutString);
             }
             return View();
         }
@@ -311,7 +309,6 @@ namespace TrainingManager.Controllers.TrainingManager
                 ViewBag.UserName = user.UserName;
             }
 
-            var layout = layoutString;
             var viewModel = this.RetrieveTrainingRecordViewModelByEvidenceId(id);
             
             
@@ -339,9 +336,9 @@ namespace TrainingManager.Controllers.TrainingManager
             viewModel = this.SetupCategoryNames(viewModel);
             
 
-            if (!String.IsNullOrEmpty(layout))
+            if (!String.IsNullOrEmpty(layoutString))
             {
-                return View("Edit", layout, viewModel);
+                return View("Edit", layoutString, viewModel);
             }
             return View(viewModel);
         }
@@ -375,14 +372,13 @@ namespace TrainingManager.Controllers.TrainingManager
                 ViewBag.DeleteViaAjax = true;
             }
             ViewBag.Origin = origin;
-            var layout = layoutString;
 
 
             var viewModel = RetrieveTrainingRecordViewModelByEvidenceId(id);
             ViewBag.Reasons = false;
-            if (!String.IsNullOrEmpty(layout))
+            if (!String.IsNullOrEmpty(layoutString))
             {
-                return View("Delete", layout, viewModel);
+                return View("Delete", layoutString, viewModel);
             }
             return View(viewModel);
         }
