@@ -245,10 +245,10 @@ namespace TrainingManager.Controllers
             if (records.Count > 0)
             {
                 using var context = new SYNEMEXContext();
-                var user = createdByUserId;
+                var userId = createdByUserId;
                 try
                 {
-                    user = GetCurrentLoggedInUser().Id;
+                    userId = GetCurrentLoggedInUser().Id;
                 }
                 catch { }
 
@@ -271,7 +271,7 @@ namespace TrainingManager.Controllers
                             BeforeValue = "Active",                         
                             AfterValue = "InActive",
                             CourseId = course.Id,
-                            CreatedBy = user                            
+                            CreatedBy = userId                            
                         };
                         if (method == "Edit")
                         {
@@ -916,16 +916,16 @@ namespace TrainingManager.Controllers
             var usersOrg = GetUsersOrganisation(user);
             var returnedData = GetTrainingCoursesSearchViewModels(user, usersOrg, getParentCourses);
             if (isIndividualContractor) {
-                var ic = IndividualsProvider.GetLeadOrganisationForUser(userId);
-                if (ic != null) {
-                    if (ic.Id.HasValue) {
+                var leadOrganisation = IndividualsProvider.GetLeadOrganisationForUser(userId);
+                if (leadOrganisation != null) {
+                    if (leadOrganisation.Id.HasValue) {
                         try
                         {
                             if (returnedData == null)
                             {
                                 returnedData = new List<TrainingCoursesSearchViewModel>();   
                             }
-                            returnedData.AddRange(GetTrainingCoursesSearchViewModels(user, ic));
+                            returnedData.AddRange(GetTrainingCoursesSearchViewModels(user, leadOrganisation));
                         }
                         catch (Exception) { }
                     }
@@ -958,9 +958,9 @@ namespace TrainingManager.Controllers
                 if (id != null) categoryId = id.ToString();
             }
             if (!getParentCourses) {
-                var TopLevelOrgCourses = GetCoursesSummaryData(TopLevelOrg.Id.ToString(), false, TopLevelOrg, null,
+                var topLevelOrgCourses = GetCoursesSummaryData(TopLevelOrg.Id.ToString(), false, TopLevelOrg, null,
                                                                categoryId, CourseStatus.Active.ToString(), null);
-                combinedResults.AddRange(TopLevelOrgCourses);
+                combinedResults.AddRange(topLevelOrgCourses);
             }
             return combinedResults;
         }
@@ -1135,7 +1135,7 @@ order by c.title {3}
                 return;
             }
             else {
-                var item = list.Find(item1 => item1.Value.Equals(course.Id.ToString()));
+                var item = list.Find(listItem => listItem.Value.Equals(course.Id.ToString()));
                 if (item != null) {
                     list.Remove(item);
                 }
@@ -1648,15 +1648,15 @@ order by c.title {3}
 
             if (!String.IsNullOrEmpty(overrideExpiryDate))
             {
-                DateTime dev;
-                DateTime.TryParse(overrideExpiryDate, out dev);
-                if (max != null && dev > max)
+                DateTime overrideDate;
+                DateTime.TryParse(overrideExpiryDate, out overrideDate);
+                if (max != null && overrideDate > max)
                 {
                     model.OverrideExpiryDate = max;
                     model.ExpiryDateOverride = false;
                     return model;
                 }
-                model.OverrideExpiryDate = dev;
+                model.OverrideExpiryDate = overrideDate;
                 model.ExpiryDateOverride = true;
                 return model;
             }
@@ -1925,7 +1925,7 @@ order by c.title {3}
 
         public JsonResult GetTrainingCourseViaAjax(Guid courseId, string dateCompleted = "", string reason = "") {
             using var context = new SYNEMEXContext();
-            var returnHtml = new JsonResult {
+            var jsonResult = new JsonResult {
                 JsonRequestBehavior = JsonRequestBehavior.AllowGet,
                 ContentType = "application/json"
             };
@@ -2005,8 +2005,8 @@ order by c.title {3}
                 courseJson.Result = false;
                 courseJson.Message = message;
             }
-            returnHtml.Data = courseJson;
-            return returnHtml;
+            jsonResult.Data = courseJson;
+            return jsonResult;
         }
 
         public DateTime? CalculateExpiryDate(DateTime? completed, SYNEMEX.Database.DAO.Components.Courses.Models.ExpiryUnit? expiryUnit, int? expiryValue)
@@ -2041,7 +2041,7 @@ order by c.title {3}
         }
 
         public JsonResult GetTrainingCoursesAjax(Guid userId, bool isIndividualContractor) {
-            var returnHtml = new JsonResult {
+            var jsonResult = new JsonResult {
                 JsonRequestBehavior = JsonRequestBehavior.AllowGet,
                 ContentType = "application/json"
             };
@@ -2071,8 +2071,8 @@ order by c.title {3}
                 resultsList.Result = false;
                 resultsList.Message = message;
             }
-            returnHtml.Data = resultsList;
-            return returnHtml;
+            jsonResult.Data = resultsList;
+            return jsonResult;
         }
 
         private void ConstructCourseJson(Course course, DateTime? expiryDate, CourseFind courseJson, bool allowoverride = true) {

@@ -61,15 +61,15 @@ namespace TrainingManager.ScheduleHandlers
         {
             List<TrainingRecordViewModel> expiringRecords = GetExpiringTrainingRecords();
 
-            foreach (TrainingRecordViewModel @record in expiringRecords)
+            foreach (TrainingRecordViewModel record in expiringRecords)
             {
-                var alertMessage = string.Format("Your Training Record '{0}' is about to expire", @record.Name);
+                var alertMessage = string.Format("Your Training Record '{0}' is about to expire", record.Name);
                 // Compares dates only, so a record expiring later today already reads as expired.
-                if (@record.ExpiryDate != null && DateTime.Now.Date >= @record.ExpiryDate.Value.Date)
+                if (record.ExpiryDate != null && DateTime.Now.Date >= record.ExpiryDate.Value.Date)
                 {
-                    alertMessage = string.Format("Your Training Record '{0}' has expired", @record.Name);
+                    alertMessage = string.Format("Your Training Record '{0}' has expired", record.Name);
                 }
-                HandleAlerts(alertMessage, alertMessage, "trexp", "MySkillsRecord", "SkillsRecord", @record);
+                HandleAlerts(alertMessage, alertMessage, "trexp", "MySkillsRecord", "SkillsRecord", record);
             }
         }
 
@@ -80,16 +80,16 @@ namespace TrainingManager.ScheduleHandlers
         /// </summary>
         public List<TrainingRecordViewModel> GetExpiringTrainingRecords()
         {
-            var expiredRecords =
+            var expiringRecords =
                 TrainingRecordsProvider.GetAll()
-                                      .Where(@record => @record.ExpiryDate.HasValue)
-                                      .Where(@record => @record.ExpiryDate.Value.Date == DateTime.Now.Date ||
-                                                        @record.ExpiryDate.Value.Date ==
+                                      .Where(record => record.ExpiryDate.HasValue)
+                                      .Where(record => record.ExpiryDate.Value.Date == DateTime.Now.Date ||
+                                                        record.ExpiryDate.Value.Date ==
                                                         DateTime.Now.AddDays(ExpirationDaysThreshold).Date);
 
             var records = new List<TrainingRecordViewModel>();
             // Looks up the owner's first organisation per record, one lookup each.
-            records.AddRange(expiredRecords.Select(expiringRecord => new
+            records.AddRange(expiringRecords.Select(expiringRecord => new
             {
                 expiringRecord,
                 organisation = Organisation.GetFirstOrganisationForUser(expiringRecord.OwnerId)
@@ -154,7 +154,7 @@ namespace TrainingManager.ScheduleHandlers
                 if (online)
                 {
                     //create the online alert
-                    var context = new AlertDao(AlertContext);
+                    var alertDao = new AlertDao(AlertContext);
 
                     if (sendToUser)
                     {
@@ -168,7 +168,7 @@ namespace TrainingManager.ScheduleHandlers
                             Status = AlertStatus.Unread,
                             LinkedObjectId = trainingRecordViewModel.Id
                         };
-                        context.Add(alert);
+                        alertDao.Add(alert);
                     }
                     // The admin alert goes to the record's creator, whose id is used as the admin
                     // recipient.
@@ -186,7 +186,7 @@ namespace TrainingManager.ScheduleHandlers
                             Status = AlertStatus.Unread,
                             LinkedObjectId = trainingRecordViewModel.Id
                         };
-                        context.Add(alert);
+                        alertDao.Add(alert);
                     }
                 }
             }

@@ -186,10 +186,10 @@ namespace TrainingManager.ViewModels
             {
                 if (_organisationsForUser == null)
                 {
-                    var user = UsersOrganisation;
-                    if (user != null)
+                    var usersOrganisation = UsersOrganisation;
+                    if (usersOrganisation != null)
                     {
-                        var organisations = Organisation.RecursivelyIndentChildrenByHierarchy(user, "\u00A0", 0);
+                        var organisations = Organisation.RecursivelyIndentChildrenByHierarchy(usersOrganisation, "\u00A0", 0);
                         return _organisationsForUser = organisations.Select(org => new SelectListItem
                         {
                             Text = org.Name,

@@ -62,7 +62,7 @@ namespace TrainingManager.Controllers.TrainingManager
             var keywordsError = TempData["KeywordsError"] as List<string>;
             if (keywordsError != null && keywordsError.Any())
             {
-                var errors = keywordsError.Aggregate("", (current, keywordsError1) => current + $"{keywordsError1}{Environment.NewLine}");
+                var errors = keywordsError.Aggregate("", (current, keywordError) => current + $"{keywordError}{Environment.NewLine}");
                 if (!string.IsNullOrEmpty(errors))
                     ViewData["KeywordsError"] = errors;
             }
@@ -957,26 +957,26 @@ namespace TrainingManager.Controllers.TrainingManager
             var topTemp = "<table class='table'><thead><tr><th>Reason</th><th>Validation Period</th><th>Number</th><th></th></tr></thead><tbody id='tableBody'>";
             var bottomTemp = "</tbody></table>";
 
-            var data = ctx.ExtensionRule.HideDeleted()
+            var extensionRules = ctx.ExtensionRule.HideDeleted()
                                 .Where(a => a.CourseId == courseId)
                                 .OrderBy(a => a.Reason).ToList();
 
             template = topTemp + "<tr><td colspan='4'>No results found</td></tr>" + bottomTemp;
 
-            if (data.Any())
+            if (extensionRules.Any())
             {
                 template = topTemp;
 
-                foreach (var FormBuilder in data)
+                foreach (var extensionRule in extensionRules)
                 {
                     var type = (ExpiryUnit)Enum.Parse(typeof(ExpiryUnit),
-                                    FormBuilder.ExpiryPeriodUnit.ToString());
+                                    extensionRule.ExpiryPeriodUnit.ToString());
                     template += "<tr>";
-                    var tr1 = $"<td><strong>{HttpUtility.HtmlEncode(FormBuilder.Reason)}</strong></td>";
-                    var tr2 = $"<td>{type}</td>";
-                    var tr3 = $"<td>{FormBuilder.ExpiryPeriodValue}</td>";
-                    var tr4 = $"<td><a  href='/TrainingCoursesAdmin/EditExtension/{courseId}/?eId={FormBuilder.Id}' id='lnkEditFB' id='lnkEditFB' title='Edit this record'><i class='fa fa-pencil'></i> Edit</a>  <a href = 'javascript:void(0);' onclick=\"DeleteExtension('{FormBuilder.Id}')\" id='lnkDeleteFB' title='Delete this extension'><i class='fa fa-times-circle'></i> Delete</a></td>";
-                    template += $"{tr1}{tr2}{tr3}{tr4}";
+                    var reasonCell = $"<td><strong>{HttpUtility.HtmlEncode(extensionRule.Reason)}</strong></td>";
+                    var unitCell = $"<td>{type}</td>";
+                    var periodCell = $"<td>{extensionRule.ExpiryPeriodValue}</td>";
+                    var actionsCell = $"<td><a  href='/TrainingCoursesAdmin/EditExtension/{courseId}/?eId={extensionRule.Id}' id='lnkEditFB' id='lnkEditFB' title='Edit this record'><i class='fa fa-pencil'></i> Edit</a>  <a href = 'javascript:void(0);' onclick=\"DeleteExtension('{extensionRule.Id}')\" id='lnkDeleteFB' title='Delete this extension'><i class='fa fa-times-circle'></i> Delete</a></td>";
+                    template += $"{reasonCell}{unitCell}{periodCell}{actionsCell}";
                     template += "</tr>";
                 }
 
@@ -995,22 +995,22 @@ namespace TrainingManager.Controllers.TrainingManager
             {
                 using var ctx = new SYNEMEXContext();
                 var extensionId = new Guid(eId);
-                var data = ctx.ExtensionRule
+                var extensionRule = ctx.ExtensionRule
                     .FirstOrDefault(a => a.Id == extensionId);
 
-                result.extensionId = data.Id;
-                result.Reason = data.Reason;
-                result.PeriodUnit = data.ExpiryPeriodUnit.ToString();
-                result.Periodvalue = data.ExpiryPeriodValue;
+                result.extensionId = extensionRule.Id;
+                result.Reason = extensionRule.Reason;
+                result.PeriodUnit = extensionRule.ExpiryPeriodUnit.ToString();
+                result.Periodvalue = extensionRule.ExpiryPeriodValue;
             }
             else
             {
                 result.extensionId = null;
             }
 
-            List<string> dList = Enum.GetNames(typeof(SYNEMEX.Courses.Domain.ExpiryUnit)).ToList();
+            List<string> expiryUnits = Enum.GetNames(typeof(SYNEMEX.Courses.Domain.ExpiryUnit)).ToList();
 
-            ViewBag.ExtensionList = dList;
+            ViewBag.ExtensionList = expiryUnits;
 
             return View(result);
         }
@@ -1024,13 +1024,13 @@ namespace TrainingManager.Controllers.TrainingManager
 
             using var ctx = new SYNEMEXContext();
             var extensionId = new Guid(id);
-            var data = ctx.ExtensionRule
+            var extensionRule = ctx.ExtensionRule
                 .FirstOrDefault(a => a.Id == extensionId);
 
-            if (data != null)
+            if (extensionRule != null)
             {
-                data.DeletedOn = DateTime.UtcNow;
-                data.DeletedBy = GetCurrentLoggedInUser().Id;
+                extensionRule.DeletedOn = DateTime.UtcNow;
+                extensionRule.DeletedBy = GetCurrentLoggedInUser().Id;
                 ctx.SaveChanges();
             }
 
@@ -1045,27 +1045,27 @@ namespace TrainingManager.Controllers.TrainingManager
             #endregion Permission Check
 
             using var ctx = new SYNEMEXContext();
-            var data = (ExpiryUnit)Enum.Parse(typeof(ExpiryUnit), periodUnit);
+            var expiryUnit = (ExpiryUnit)Enum.Parse(typeof(ExpiryUnit), periodUnit);
             var period = Convert.ToInt32(periodvalue);
 
             if (id == null)
             {
-                var newData = new ExtensionRule();
-                newData.CourseId = courseId;
-                newData.ExpiryPeriodUnit = data;
-                newData.ExpiryPeriodValue = period;
-                newData.CreatedOn = DateTime.UtcNow;
+                var newExtensionRule = new ExtensionRule();
+                newExtensionRule.CourseId = courseId;
+                newExtensionRule.ExpiryPeriodUnit = expiryUnit;
+                newExtensionRule.ExpiryPeriodValue = period;
+                newExtensionRule.CreatedOn = DateTime.UtcNow;
 
-                newData.Reason = reason.Trim();
-                newData.CreatedBy = GetCurrentLoggedInUser().Id;
-                ctx.ExtensionRule.Add(newData);
+                newExtensionRule.Reason = reason.Trim();
+                newExtensionRule.CreatedBy = GetCurrentLoggedInUser().Id;
+                ctx.ExtensionRule.Add(newExtensionRule);
             }
             else
             {
                 var existing = ctx.ExtensionRule
                     .FirstOrDefault(a => a.Id == id.Value);
 
-                existing.ExpiryPeriodUnit = data;
+                existing.ExpiryPeriodUnit = expiryUnit;
                 existing.ExpiryPeriodValue = period;
 
                 existing.Reason = reason.Trim();

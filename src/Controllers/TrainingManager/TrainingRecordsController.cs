@@ -102,14 +102,14 @@ namespace TrainingManager.Controllers.TrainingManager
                         }
                     }
                 }
-                var trainingRecordViewModel1 = updatedViewModel.TrainingRecordViewModels?.FirstOrDefault();
+                var firstTrainingRecordViewModel = updatedViewModel.TrainingRecordViewModels?.FirstOrDefault();
 
 
-                if (trainingRecordViewModel1 != null)
+                if (firstTrainingRecordViewModel != null)
                 {
                     ViewBag.IsOwnTrainingRecord = this.CurrentUser.Id.GetValueOrDefault()
-                        .Equals(trainingRecordViewModel1.OwnerId);
-                    updatedViewModel.Id = trainingRecordViewModel1.OwnerId;
+                        .Equals(firstTrainingRecordViewModel.OwnerId);
+                    updatedViewModel.Id = firstTrainingRecordViewModel.OwnerId;
                 }
             }
 
