@@ -43,9 +43,9 @@ namespace TrainingManager.Controllers
             get { return _categoryProvider ?? (_categoryProvider = SYNEMEX.Library.Domain.IoC.Resolve<ITrainingCategoriesProvider>()); }
         }
 
-        private IDatabaseProvider _abstractDatabaseUtils;
-        protected IDatabaseProvider AbstractDatabaseUtils {
-            get { return _abstractDatabaseUtils ?? (_abstractDatabaseUtils = SYNEMEX.Library.Domain.IoC.Resolve<IDatabaseProvider>()); }
+        private IDatabaseProvider _databaseProvider;
+        protected IDatabaseProvider DatabaseProvider {
+            get { return _databaseProvider ?? (_databaseProvider = SYNEMEX.Library.Domain.IoC.Resolve<IDatabaseProvider>()); }
         }
 
         private IIndividualContractorsStrategy _individualsProvider;
@@ -972,7 +972,7 @@ namespace TrainingManager.Controllers
                                    ? defaultOrganisation
                                    : Organisation.GetById(new Guid(selectedOrganisation));
 
-            using (DbConnection connection = AbstractDatabaseUtils.CreateOpenConnection("defaultDatabase"))
+            using (DbConnection connection = DatabaseProvider.CreateOpenConnection("defaultDatabase"))
             {
                 DbCommand command = connection.CreateCommand();
                 command.Connection = connection;
@@ -1446,7 +1446,7 @@ order by c.title {3}
                 var evidenceCourseRecord = new EvidenceCourseModel();
                 evidenceCourseRecord.CourseId = new Guid(reader["courseId"].ToString());
                 evidenceCourseRecord.EvidenceRecordId = new Guid(reader["evidenceRecordId"].ToString());
-                evidenceCourseRecord.ApipUpdate = !reader.IsDBNull(2) && Convert.ToBoolean(reader["AllowApiUpdate"].ToString());
+                evidenceCourseRecord.AllowApiUpdate = !reader.IsDBNull(2) && Convert.ToBoolean(reader["AllowApiUpdate"].ToString());
                 evidenceCourseRecord.ExpiryValue = reader.IsDBNull(3)
                                                         ? -1
                                                         : Convert.ToInt32(reader["expiryValue"].ToString());
@@ -2288,7 +2288,7 @@ order by c.title {3}
         public class EvidenceCourseModel {
             public Guid EvidenceRecordId { get; set; }
             public Guid CourseId { get; set; }
-            public bool ApipUpdate { get; set; }
+            public bool AllowApiUpdate { get; set; }
             public bool ExpiryLimit { get; set; }
             public int? ExpiryValue { get; set; }
             public string ExpiryUnit { get; set; }

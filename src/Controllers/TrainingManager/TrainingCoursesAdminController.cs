@@ -946,7 +946,7 @@ namespace TrainingManager.Controllers.TrainingManager
             }
         }
 
-        #region Experinsentail
+        #region Extensions
 
         [HttpPost]
         public ActionResult GetExtensions(Guid courseId)
@@ -1076,7 +1076,7 @@ namespace TrainingManager.Controllers.TrainingManager
             return Json(true, JsonRequestBehavior.AllowGet);
         }
 
-        #endregion Experinsentail
+        #endregion Extensions
 
         public ActionResult MakeUnavailable(Guid id, Guid orgId)
         {
