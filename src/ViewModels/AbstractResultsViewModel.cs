@@ -57,9 +57,9 @@ namespace TrainingManager.ViewModels
                 // pageNumber must already be clamped.
                 var remaining = vmList.Count - skip;
                 var amount = remaining > numToDisplay ? numToDisplay : remaining;
-                var skippedPages = vmList.GetRange(skip, amount);
+                var pageOfViewModels = vmList.GetRange(skip, amount);
 
-                return skippedPages.Take(numToDisplay);
+                return pageOfViewModels.Take(numToDisplay);
             }
             else return vmList;
         }
